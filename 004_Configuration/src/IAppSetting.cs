@@ -1,0 +1,7 @@
+using System.Web;
+
+public interface IAppSetting
+{
+    string Key { get; set; }
+    string Value { get; set; }
+}
