@@ -634,6 +634,7 @@ namespace DBUtility {
       consoleAppender.Layout = new PatternLayout( CONSOLE_LAYOUT_PATTERN );
       consoleAppender.Threshold = hierarchy.LevelMap["INFO"];
       root.AddAppender( consoleAppender );
+      hierarchy.Configured = true;
     } // InitializeConsoleLog()
 
     /**

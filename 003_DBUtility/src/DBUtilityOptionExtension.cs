@@ -4,7 +4,7 @@ namespace DBUtility
   using System.Reflection;
   using System.Resources;
 
-  using DBUtility.Resources;
+  using global::DBUtility.Resources;
 
   using log4net;
 

@@ -7,8 +7,8 @@ namespace DBUtility
 
   using log4net;
 
-  using DBUtility.Exception;
-  using DBUtility.Resources;
+  using global::DBUtility.Exception;
+  using global::DBUtility.Resources;
 
   /// <summary>Wraps a System.Version so that database versions can be compared.</summary>
   public class DatabaseVersion : IEquatable<DatabaseVersion>, IComparable

@@ -2,8 +2,8 @@ namespace DBUtility
 {
   using System;
 
-  using DBUtility.DatabaseHandler;
-  using DBUtility.Upgrade;
+  using global::DBUtility.DatabaseHandler;
+  using global::DBUtility.Upgrade;
 
   /// <summary>This class provides the interface for the server to check the database state and the required database version</summary>
   public class ServerIntegration

@@ -122,9 +122,9 @@ namespace DBUtility.DatabaseHandler
 
             // Databases below the DBOSchemaUpgrader target version are not checked for the dbo
             // schema, so the check counts as passing.
-            if (pCurrentVersion < DBUtility.Upgrade.DBOSchemaUpgrader.UPGRADES_TO)
+            if (pCurrentVersion < global::DBUtility.Upgrade.DBOSchemaUpgrader.UPGRADES_TO)
             {
-                log.DebugFormat("SQLServerDatabaseHandler.ValidateUserSchema(): Database has not yet been upgraded to version {0}, skipping dbo schema check.", DBUtility.Upgrade.DBOSchemaUpgrader.UPGRADES_TO.ToString());
+                log.DebugFormat("SQLServerDatabaseHandler.ValidateUserSchema(): Database has not yet been upgraded to version {0}, skipping dbo schema check.", global::DBUtility.Upgrade.DBOSchemaUpgrader.UPGRADES_TO.ToString());
                 return false;
             }
 

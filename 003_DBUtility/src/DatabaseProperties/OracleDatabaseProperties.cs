@@ -124,7 +124,7 @@ namespace DBUtility.DatabaseProperties
             {
                 // Split is limited to two parts, so for example db1:1522 gives host db1 and port
                 // 1522, and anything after a second colon stays in the port text.
-                string[] servers = ServerName.Split(Convert.ToChar(":"), 2);
+                string[] servers = ServerName.Split(new[] { Convert.ToChar(":") }, 2);
 
                 // The port was suffixed to the server name (e.g. localhost:15210)
                 if (servers.Length == 2)

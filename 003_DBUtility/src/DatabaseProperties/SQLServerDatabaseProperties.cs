@@ -55,13 +55,13 @@ namespace DBUtility.DatabaseProperties
             this.databaseName = pOptions.GetOption(DBUtilityOption.DatabaseName);
             // A null name means "not given" and is skipped; only length is checked, so an empty
             // name passes through unchanged.
-            if (this.databaseName != null && this.databaseName.Length > DBUtility.DatabaseHandler.SQLServerDatabaseHandler.MAX_OBJECT_NAME_LENGTH)
+            if (this.databaseName != null && this.databaseName.Length > global::DBUtility.DatabaseHandler.SQLServerDatabaseHandler.MAX_OBJECT_NAME_LENGTH)
             {
                 throw new DBUtilityException(DBUtilityErrorType.InvalidCommandLineArguments,
                                                           String.Format(System.Globalization.CultureInfo.CurrentCulture,
                                                                         DBUtilityStrings.DatabaseNameTooLongErrorMessage,
                                                                         DBUtilityOption.DatabaseName.GetCommandLineArgument(),
-                                                                        DBUtility.DatabaseHandler.SQLServerDatabaseHandler.MAX_OBJECT_NAME_LENGTH));
+                                                                        global::DBUtility.DatabaseHandler.SQLServerDatabaseHandler.MAX_OBJECT_NAME_LENGTH));
             }
 
             // ************************************************************************************************************************
@@ -69,13 +69,13 @@ namespace DBUtility.DatabaseProperties
             // ************************************************************************************************************************
             this.applicationName = pOptions.GetOption(DBUtilityOption.ApplicationName);
             // Checked against the same object-name limit as the database name, 128 characters.
-            if (this.applicationName != null && this.applicationName.Length > DBUtility.DatabaseHandler.SQLServerDatabaseHandler.MAX_OBJECT_NAME_LENGTH)
+            if (this.applicationName != null && this.applicationName.Length > global::DBUtility.DatabaseHandler.SQLServerDatabaseHandler.MAX_OBJECT_NAME_LENGTH)
             {
                 throw new DBUtilityException(DBUtilityErrorType.InvalidCommandLineArguments,
                                                           String.Format(System.Globalization.CultureInfo.CurrentCulture,
                                                                         DBUtilityStrings.ApplicationNameTooLongErrorMessage,
                                                                         DBUtilityOption.ApplicationName.GetCommandLineArgument(),
-                                                                        DBUtility.DatabaseHandler.SQLServerDatabaseHandler.MAX_OBJECT_NAME_LENGTH));
+                                                                        global::DBUtility.DatabaseHandler.SQLServerDatabaseHandler.MAX_OBJECT_NAME_LENGTH));
             }
 
             // ************************************************************************************************************************

@@ -4,8 +4,8 @@ namespace DBUtility.Upgrade
 
   using log4net;
 
-  using DBUtility.Utilities;
-  using DBUtility.Resources;
+  using global::DBUtility.Utilities;
+  using global::DBUtility.Resources;
 
   /// <summary>This upgrader updates the database to the DBO schema in version 2.0.0.0.</summary>
   internal class DBOSchemaUpgrader : AbstractUpgrader

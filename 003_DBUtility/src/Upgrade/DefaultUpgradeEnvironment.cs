@@ -2,7 +2,7 @@ namespace DBUtility.Upgrade
 {
   using Chillitom;
 
-  using DBUtility.DatabaseHandler;
+  using global::DBUtility.DatabaseHandler;
 
   /// <summary>Holds the connection, versions and directories used while upgrading the database.</summary>
   internal class DefaultUpgradeEnvironment : IUpgradeEnvironment

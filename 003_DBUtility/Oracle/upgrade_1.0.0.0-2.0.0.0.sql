@@ -1,0 +1,1 @@
+-- Oracle keeps the objects in the user's schema: nothing to move.

@@ -1,0 +1,31 @@
+// Stand-in for NDesk.Options (not served): the names the code uses, handed on to the served Mono.Options.
+using System.Collections.Generic;
+
+namespace NDesk.Options
+{
+   public class OptionException : System.Exception
+   {
+      public OptionException(string message, string optionName, System.Exception innerException)
+         : base(message, innerException)
+      {
+         OptionName = optionName;
+      }
+
+      public string OptionName { get; private set; }
+   }
+
+   public class OptionSet : Mono.Options.OptionSet
+   {
+      public new List<string> Parse(IEnumerable<string> arguments)
+      {
+         try
+         {
+            return base.Parse(arguments);
+         }
+         catch (Mono.Options.OptionException e)
+         {
+            throw new OptionException(e.Message, e.OptionName, e);
+         }
+      }
+   }
+}
