@@ -1,0 +1,7 @@
+namespace ASP
+{
+    /// <summary>The web site's application class, as Global.asax names it.</summary>
+    public class global_asax : System.Web.HttpApplication
+    {
+    }
+}

@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Odbc;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace Caldavel.Tests
+{
+    /// <summary>The PostgreSQL stand-in database that .ci/run starts (role eft, password eft).</summary>
+    static class Db
+    {
+        public static string Odbc(string database)
+        {
+            return "DRIVER={PostgreSQL Unicode};SERVER=127.0.0.1;PORT=5432;DATABASE=" + database + ";UID=eft;PWD=eft";
+        }
+
+        /// <summary>Drops and creates the database, with the DATETIME domain the SQL Server scripts use.</summary>
+        public static void Recreate(string database)
+        {
+            Execute("postgres", "DROP DATABASE IF EXISTS " + database, "CREATE DATABASE " + database);
+            Execute(database, "CREATE DOMAIN datetime AS timestamp");
+        }
+
+        public static void Execute(string database, params string[] statements)
+        {
+            using (var connection = new OdbcConnection(Odbc(database)))
+            {
+                connection.Open();
+                foreach (string sql in statements)
+                    using (var command = new OdbcCommand(sql, connection))
+                        command.ExecuteNonQuery();
+            }
+        }
+
+        public static object Scalar(string database, string sql)
+        {
+            using (var connection = new OdbcConnection(Odbc(database)))
+            {
+                connection.Open();
+                using (var command = new OdbcCommand(sql, connection))
+                    return command.ExecuteScalar();
+            }
+        }
+
+        /// <summary>Runs a script the way psql would after CreateScript: GO lines end statements.</summary>
+        public static void RunScript(string database, string file, bool ignoreErrors)
+        {
+            using (var reader = new DBUtility.Utilities.SQLCommandReader(file, true))
+                foreach (string sql in reader)
+                {
+                    try { Execute(database, sql); }
+                    catch (OdbcException) { if (!ignoreErrors) throw; }
+                }
+        }
+    }
+
+    /// <summary>Runs DBUtility.exe as a user does, under Mono.</summary>
+    static class Tool
+    {
+        public static int Run(out string output, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "DBUtility.exe " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd() + error.Result;
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+    }
+
+    /// <summary>A minimal SMTP server on 127.0.0.1:2525 that keeps what it receives.</summary>
+    sealed class SmtpSink : IDisposable
+    {
+        public readonly List<string> Messages = new List<string>();
+        public readonly List<List<string>> Recipients = new List<List<string>>();
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 2525);
+        private readonly Thread thread;
+
+        public SmtpSink()
+        {
+            listener.Start();
+            thread = new Thread(Serve) { IsBackground = true };
+            thread.Start();
+        }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    using (var reader = new StreamReader(stream, Encoding.ASCII))
+                    using (var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" })
+                    {
+                        writer.WriteLine("220 sink");
+                        var rcpt = new List<string>();
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                        {
+                            string verb = line.Length >= 4 ? line.Substring(0, 4).ToUpperInvariant() : line;
+                            if (verb == "DATA")
+                            {
+                                writer.WriteLine("354 go on");
+                                var data = new StringBuilder();
+                                while ((line = reader.ReadLine()) != null && line != ".")
+                                    data.AppendLine(line);
+                                lock (Messages) { Messages.Add(data.ToString()); Recipients.Add(rcpt); }
+                                rcpt = new List<string>();
+                                writer.WriteLine("250 ok");
+                            }
+                            else if (verb == "QUIT") { writer.WriteLine("221 bye"); break; }
+                            else
+                            {
+                                if (verb == "RCPT") rcpt.Add(line.Substring(line.IndexOf('<') + 1).TrimEnd('>'));
+                                writer.WriteLine("250 ok");
+                            }
+                        }
+                    }
+            }
+            catch (Exception) { }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+        }
+    }
+}
