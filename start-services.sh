@@ -14,3 +14,30 @@ if [ "$(psql_admin "SELECT 1 FROM pg_database WHERE datname='eftdb'")" != 1 ]; t
   PGPASSWORD=eft psql -q -h 127.0.0.1 -U eft -d eftdb -c "CREATE DOMAIN datetime AS timestamp"
 fi
 [ "${1:-web}" = db ] && exit 0
+mkdir -p web/bin
+cp Caldavel.EFTAdhoc/bin/Debug/*.dll Caldavel.EFTAdhoc/bin/Debug/eftserver.xml web/bin/
+(cd web && npm install --no-audit --no-fund --silent)
+export MONO_IOMAP=all
+pgrep -f "aiosmtpd -n -l 127.0.0.1:2525" >/dev/null || (setsid nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 > /tmp/adhoc-smtp.log 2>&1 < /dev/null &)
+pgrep -f fastcgi-mono-server4 >/dev/null || (setsid nohup fastcgi-mono-server4 /applications=/:"$PWD/web/" /socket=tcp:127.0.0.1:9000 > /tmp/adhoc-fastcgi.log 2>&1 < /dev/null &)
+cat > /tmp/adhoc-nginx.conf <<CONF
+events {}
+pid /tmp/adhoc-nginx.pid;
+http {
+  access_log /tmp/adhoc-nginx-access.log;
+  error_log /tmp/adhoc-nginx-error.log;
+  server {
+    listen 127.0.0.1:8080;
+    root $PWD/web;
+    location / {
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_pass 127.0.0.1:9000;
+    }
+  }
+}
+CONF
+[ -f /tmp/adhoc-nginx.pid ] && kill "$(cat /tmp/adhoc-nginx.pid)" 2>/dev/null || true
+nginx -c /tmp/adhoc-nginx.conf
+echo "Ad Hoc web site: http://127.0.0.1:8080/adhocadmin.aspx"

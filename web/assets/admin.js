@@ -1,0 +1,21 @@
+// The admin page's own client functions, in their plainest working form.
+function ShowHelp(key) { $('.helpItem').hide(); $('#help_' + key).show(); }
+function HideHelp(key) { $('#help_' + key).hide(); }
+function ShowModal() { $('#jqmSaving').jqm({ modal: true }).jqmShow(); }
+function setReadOnly(selectors, readOnly) {
+  $.each(selectors, function (i, s) { $(s).prop('readonly', readOnly).toggleClass('readOnly', readOnly); });
+}
+function SMTPAuthenticate_OnChange(list, user, lblUser, password, lblPassword) {
+  setReadOnly([user, lblUser, password, lblPassword], list.value == 'cdoAnonymous');
+}
+function LogLevel_OnChange(list, path, lblPath, offValue) {
+  setReadOnly([path, lblPath], list.value == String(offValue));
+}
+function EmailBehavior_OnChange(list, offset, lblOffset, lblOffset2) {
+  setReadOnly([offset, lblOffset, lblOffset2], ['2', '3', '4'].indexOf(list.value) < 0);
+}
+function SetFromFieldWithEmail_OnClick(box) {
+  var fields = Array.prototype.slice.call(arguments, 1);
+  $.each(fields, function (i, s) { $(s).prop('disabled', !box.checked).toggleClass('readOnly', !box.checked); });
+}
+$(function () { $('#jqmAlert').jqm(); });
