@@ -81,12 +81,12 @@ namespace Caldavel.Tests
         }
     }
 
-    /// <summary>A minimal SMTP server on 127.0.0.1:2525 that keeps what it receives.</summary>
+    /// <summary>A minimal SMTP server on 127.0.0.1:2526 that keeps what it receives.</summary>
     sealed class SmtpSink : IDisposable
     {
         public readonly List<string> Messages = new List<string>();
         public readonly List<List<string>> Recipients = new List<List<string>>();
-        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 2525);
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 2526);
         private readonly Thread thread;
 
         public SmtpSink()

@@ -332,8 +332,9 @@ namespace nsoftware.InEDI
       /// <summary>Checks that the MDN reports the message processed with the original content's MIC.</summary>
       public void VerifyReceipt()
       {
-         var raw = new MemoryStream(Encoding.UTF8.GetBytes(MDNReceipt.Headers.TrimEnd() + "\r\n\r\n"));
-         raw.Position = raw.Length;
+         var raw = new MemoryStream();
+         byte[] head = Encoding.UTF8.GetBytes(MDNReceipt.Headers.TrimEnd() + "\r\n\r\n");
+         raw.Write(head, 0, head.Length);
          raw.Write(MDNReceipt.ContentB, 0, MDNReceipt.ContentB.Length);
          raw.Position = 0;
          MimeEntity entity = MimeEntity.Load(raw);
