@@ -19,7 +19,9 @@ cp Caldavel.EFTAdhoc/bin/Debug/*.dll Caldavel.EFTAdhoc/bin/Debug/eftserver.xml w
 (cd web && npm install --no-audit --no-fund --silent)
 export MONO_IOMAP=all
 pgrep -f "aiosmtpd -n -l 127.0.0.1:2525" >/dev/null || (setsid nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 > /tmp/adhoc-smtp.log 2>&1 < /dev/null &)
-pgrep -f fastcgi-mono-server4 >/dev/null || (setsid nohup fastcgi-mono-server4 /applications=/:"$PWD/web/" /socket=tcp:127.0.0.1:9000 > /tmp/adhoc-fastcgi.log 2>&1 < /dev/null &)
+# Mono keeps a running site on its old settings after the admin page saves web.config: restart it.
+pkill -f fastcgi-mono-server4 && sleep 1
+(setsid nohup fastcgi-mono-server4 /applications=/:"$PWD/web/" /socket=tcp:127.0.0.1:9000 > /tmp/adhoc-fastcgi.log 2>&1 < /dev/null &)
 cat > /tmp/adhoc-nginx.conf <<CONF
 events {}
 pid /tmp/adhoc-nginx.pid;
@@ -39,5 +41,6 @@ http {
 }
 CONF
 [ -f /tmp/adhoc-nginx.pid ] && kill "$(cat /tmp/adhoc-nginx.pid)" 2>/dev/null || true
-nginx -c /tmp/adhoc-nginx.conf
+nginx -t -q -c /tmp/adhoc-nginx.conf && nginx -c /tmp/adhoc-nginx.conf 2>>/tmp/adhoc-nginx-error.log
+for i in $(seq 1 60); do [ "$(curl -s -o /dev/null -w '%{http_code}' http://127.0.0.1:8080/expiredversion.aspx)" = 200 ] && break; sleep 1; done
 echo "Ad Hoc web site: http://127.0.0.1:8080/adhocadmin.aspx"

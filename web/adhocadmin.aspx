@@ -3,6 +3,7 @@
 <!DOCTYPE html>
 <html>
 <head runat="server">
+  <meta charset="utf-8" />
   <title>Ad Hoc Transfer Module - Configuration</title>
   <link rel="stylesheet" href="assets/admin.css" />
   <script src="node_modules/jquery/dist/jquery.min.js"></script>

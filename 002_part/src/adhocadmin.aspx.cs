@@ -325,6 +325,7 @@ public partial class _Default : System.Web.UI.Page
 						else if (ctl is TextBox)
 						{
 							((TextBox)ctl).Text = "";
+							string text = iAppSetting.Value; // the shown form; the setting keeps its stored value
 							if (ctl.ID.IndexOf("SendUserName")>-1)
 							{
 								string domain = _configHelper.GetSetting("SMTPDomain").Value;
@@ -337,7 +338,7 @@ public partial class _Default : System.Web.UI.Page
                             if (ctl.ID == "EFTServerIPAddress" || ctl.ID == "SMTPServer" || ctl.ID == "FileServerHostURL" || ctl.ID == "URLPattern")
                             {
                                 //Puny-code check...
-                                iAppSetting.Value = StringFromPunycode(iAppSetting.Value);
+                                text = StringFromPunycode(text);
                             }
                             else if (ctl.ID == "DestinationDomainBox")
                             {
@@ -352,10 +353,10 @@ public partial class _Default : System.Web.UI.Page
                                     }
                                 }
                                 // remove last comma
-                                iAppSetting.Value = domainstring.Trim(Convert.ToChar(","));
+                                text = domainstring.Trim(Convert.ToChar(","));
                                     
                             }
-                            ((TextBox)ctl).Text += iAppSetting.Value;
+                            ((TextBox)ctl).Text += text;
                         }
                         else if (ctl is RadioButton)
                         {

@@ -8,8 +8,8 @@ namespace AjaxControlToolkit
    public class ValidatorCalloutExtender : Control
    {
       private const string HookScript =
-         "(function(){var u=window.ValidatorUpdateDisplay;window.ValidatorUpdateDisplay=function(v){if(u)u(v);" +
-         "var c=document.getElementById('callout_'+v.id);if(c)c.style.display=v.isvalid?'none':'block';};})();";
+         "(function(){var u=window.ValidatorUpdateDisplay;window.ValidatorUpdateDisplay=function(v,valid){if(u)u(v,valid);" +
+         "if(arguments.length<2)valid=v.isvalid;var c=document.getElementById('callout_'+v.id);if(c)c.style.display=valid?'none':'block';};})();";
 
       public string TargetControlID { get; set; }
       public string CssClass { get; set; }

@@ -18,4 +18,17 @@ function SetFromFieldWithEmail_OnClick(box) {
   var fields = Array.prototype.slice.call(arguments, 1);
   $.each(fields, function (i, s) { $(s).prop('disabled', !box.checked).toggleClass('readOnly', !box.checked); });
 }
-$(function () { $('#jqmAlert').jqm(); });
+// The page reads Page_IsValid after Page_ClientValidate() with no group, as on .NET, where that call checks
+// every group; Mono's validation script checks only the given group and sets no Page_IsValid.
+$(function () {
+  $('#jqmAlert').jqm();
+  var validate = window.Page_ClientValidate;
+  if (!validate) return;
+  window.Page_ClientValidate = function (group) {
+    if (group !== undefined) return window.Page_IsValid = validate(group);
+    var valid = true;
+    $.each($.unique($.map(window.Page_Validators || [], function (v) { return v.validationGroup || ''; })),
+      function (i, g) { valid = validate(g) && valid; });
+    return window.Page_IsValid = valid;
+  };
+});
