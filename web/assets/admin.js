@@ -26,9 +26,9 @@ $(function () {
   if (!validate) return;
   window.Page_ClientValidate = function (group) {
     if (group !== undefined) return window.Page_IsValid = validate(group);
-    var valid = true;
-    $.each($.unique($.map(window.Page_Validators || [], function (v) { return v.validationGroup || ''; })),
-      function (i, g) { valid = validate(g) && valid; });
+    var groups = {}, valid = true;
+    $.each(window.Page_Validators || [], function (i, v) { groups[v.validationGroup || ''] = true; });
+    $.each(groups, function (g) { valid = validate(g) && valid; });
     return window.Page_IsValid = valid;
   };
 });
