@@ -49,9 +49,10 @@ namespace Caldavel.Tests
         /// <summary>Clicks a link or button that posts the page back and waits for the new page.</summary>
         public void PostBack(string id)
         {
-            var html = Driver.FindElement(By.TagName("html"));
+            var script = (IJavaScriptExecutor)Driver;
+            script.ExecuteScript("window.beforePostBack = true;");
             Driver.FindElement(By.Id(id)).Click();
-            for (int i = 0; !Stale(html); i++)
+            for (int i = 0; !Loaded(script); i++)
             {
                 if (i == 300)
                     throw new TimeoutException(id + " did not post back");
@@ -61,10 +62,11 @@ namespace Caldavel.Tests
                 Thread.Sleep(100);
         }
 
-        private static bool Stale(IWebElement element)
+        /// <summary>True once the page that was marked before the post back is replaced and the new one is loaded.</summary>
+        private static bool Loaded(IJavaScriptExecutor script)
         {
-            try { return element.TagName == null; }
-            catch (StaleElementReferenceException) { return true; }
+            try { return (bool)script.ExecuteScript("return !window.beforePostBack && document.readyState == 'complete';"); }
+            catch (WebDriverException) { return false; }
         }
 
         public IWebElement this[string id] { get { return Driver.FindElement(By.Id(id)); } }
