@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using MimeKit;
 using MimeKit.Cryptography;
@@ -152,8 +153,21 @@ namespace Caldavel.Tests
                 sender.SetMDNReceipt(receiver.MDNReceiptHeaders, receiver.MDNReceiptContentB);
                 sender.VerifyReceipt();
                 Assert.Equal(sender.OriginalContentMIC, receiver.MDNMICValue);
-                new AS2Cleaner();
             }
+        }
+
+        [Fact]
+        public void CleanerCollectsReleasedFacades()
+        {
+            WeakReference released = Release();
+            new AS2Cleaner();
+            Assert.False(released.IsAlive);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference Release()
+        {
+            return new WeakReference(new AS2Receiver());
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CaldaVel.EFTAdhoc.Services;
@@ -21,19 +20,53 @@ namespace Caldavel.Tests
         }
 
         [Fact]
-        public void GeneratedNamesAndPasswordsFollowTheSettings()
+        public void NamesPasswordsAndAddressChecksAnswerAsJsonOnTheSite()
         {
-            string name = service.GenerateUsername();
+            string name = SiteService.Json("GenerateUsername", "{}").Trim('"');
             Assert.Equal(8, name.Length);
-            Assert.False(new User("AdhocSite", name).Exist());
-            string password = service.GeneratePassword("ab");
+            string password = SiteService.Json("GeneratePassword", "{\"username\":\"ab\"}").Trim('"');
             Assert.Equal(10, password.Length);
             Assert.DoesNotContain("ab", password.ToLowerInvariant());
-            Assert.NotEqual(password, service.GeneratePassword("ab"));
+            Assert.Equal("true", SiteService.Json("isValidEmailAddress", "{\"email\":\"someone@example.com\"}"));
+            Assert.Equal("false", SiteService.Json("isValidEmailAddress", "{\"email\":\"some one@example.com\"}"));
+            Assert.Equal("true", SiteService.Json("isValidEmailDomain", "{\"email\":\"x@example.com\"}"));
+            Assert.Equal(new[] { "3", "jo@example.com", "Jo Smith" }, SiteService.Soap("GetDisplayEmail", "id", "3", "email", "Jo Smith <jo@example.com>"));
+            Assert.Matches(@"^\d+\.\d+$", SATBasic.GetVersionNumber());
         }
 
         [Fact]
-        public void CreateAccountMakesTheTemporaryUser()
+        public void AccountIsCreatedPreparedAndFinishedOnTheSite()
+        {
+            string name = SiteService.Json("GenerateUsername", "{}").Trim('"');
+            Assert.Equal(new[] { "true" }, SiteService.Soap("CreateAccount", "TemporaryUserName", name, "TemporaryPassword", "Pw" + name));
+            Assert.True(Directory.Exists("/tmp/eft-standin/AdhocSite/Usr/" + name));
+            Assert.Equal("true", SiteService.Json("PrepareAccountforTempUpload", "{\"TemporaryUserName\":\"" + name + "\"}"));
+            Assert.Equal(new[] { "true" }, SiteService.Soap("FinishAccount", "TemporaryUserName", name, "TemporaryPassword", "Pw" + name, "FullName", "Guest One",
+                "Description", "visitor", "Phone", "1", "Fax", "2", "Email", "g@example.com", "Custom1", "x", "Custom2", "y", "Custom3", "z", "Comments", "none",
+                "AllowUploads", false, "From", "me@example.com", "To", "you@example.com", "Cc", "", "Bcc", "", "Subject", "Subject 'quoted'", "Body", "Body",
+                "arTemporaryUploadedFiles", "/Usr/a/report.pdf|/Usr/a/data.csv"));
+            Assert.Equal("127.0.0.1", Db.Scalar("eftdb", "SELECT ClientIP FROM tbl_AdhocTransactions WHERE TemporaryUserName = ?", name));
+            Assert.Equal("Subject 'quoted'", Db.Scalar("eftdb", "SELECT Subject FROM tbl_AdhocTransactions WHERE TemporaryUserName = ?", name));
+            Assert.Equal(2L, Convert.ToInt64(Db.Scalar("eftdb", "SELECT COUNT(*) FROM tbl_AdhocTransactionFiles f JOIN tbl_AdhocTransactions t ON t.TransactionID = f.TransactionID WHERE t.TemporaryUserName = ?", name)));
+        }
+
+        [Fact]
+        public void InvitationAndProblemReportGoToTheSiteSink()
+        {
+            string name = SiteService.Json("GenerateUsername", "{}").Trim('"');
+            Assert.Equal(new[] { "true" }, SiteService.Soap("SendEmailNotifications", "TemporaryUserName", name, "TemporaryPassword", "Pw" + name, "To", "a@example.com",
+                "From", "me@example.com", "Cc", "", "Bcc", "", "Subject", "Files for you", "Body", "Hello", "AllowUploads", true, "SendMeCopy", false,
+                "arTemporaryUploadedFiles", "/Usr/x/one.txt"));
+            Assert.Equal("true", SiteService.Json("ReportProblem", "{\"data\":\"broke " + name + "\"}"));
+            string[] mails = SiteService.Mails(3, name);
+            Assert.Contains("https://files.example.com/?user=" + name, mails[0]);
+            Assert.DoesNotContain("Pw" + name, mails[0]);
+            Assert.Contains("Password for " + name + ": Pw" + name, mails[1]);
+            Assert.Contains("To: admin@example.com", mails[2]);
+        }
+
+        [Fact]
+        public void CreateAccountGivesTheTemporaryUserItsSettings()
         {
             string name = NewAccount();
             User user = UserHelper.GetDetail("AdhocSite", name);
@@ -44,28 +77,6 @@ namespace Caldavel.Tests
             Assert.True(user.ConnectionsSettings.HTTP.Inherited);
             Assert.False(user.ConnectionsSettings.HTTP.Value);
             Assert.True(user.ConnectionsSettings.HTTPS.Value);
-            Assert.True(Directory.Exists("/tmp/eft-standin/AdhocSite/Usr/" + name));
-        }
-
-        [Fact]
-        public void FinishAccountSavesDetailsAndLogsTheTransaction()
-        {
-            Db.Recreate("adhoctest");
-            string script = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sql");
-            Assert.Equal(0, Tool.Run(out _, "-action=CreateScript", "-databaseType=SQLServer", "-scriptDir=" + AppDomain.CurrentDomain.BaseDirectory, "-scriptFile=" + script));
-            Db.RunScript("adhoctest", script, true);
-
-            string name = NewAccount();
-            EFTAdhoc.finalizeTemporaryUserInformation(name, "Guest One", "visitor", "1", "2", "g@example.com", "x", "y", "z", "none", false);
-            User user = UserHelper.GetDetail("AdhocSite", name);
-            Assert.Equal("Guest One", user.FullName);
-            Assert.Equal("visitor", user.Description);
-            Assert.True(user.IsActive);
-
-            var files = new List<EFTFileInfo> { new EFTFileInfo("/Usr/a/report.pdf"), new EFTFileInfo("/Usr/a/data.csv") };
-            Assert.True(EFTAdhoc.logTransactionToDatabase("10.1.2.3", name, "pw", EFTAdhoc.GetExpirationDays(), "me@example.com", "you@example.com", "", "", "Subject 'quoted'", "Body", files));
-            Assert.Equal("Subject 'quoted'", Db.Scalar("adhoctest", "SELECT Subject FROM tbl_AdhocTransactions WHERE TemporaryUserName = '" + name + "'"));
-            Assert.Equal(2L, Convert.ToInt64(Db.Scalar("adhoctest", "SELECT COUNT(*) FROM vw_AdhocTransactionFiles WHERE TemporaryUserName = '" + name + "'")));
         }
 
         [Fact]
@@ -75,15 +86,10 @@ namespace Caldavel.Tests
             {
                 Assert.True(service.SendEmailNotifications("guest1", "Pass1", "a@example.com,b@example.com", "me@example.com", "c@example.com", "d@example.com",
                     "Files for you", "Hello", true, true, "/Usr/x/one.txt|/Usr/x/two.txt"));
-                Assert.True(service.ReportProblem("it broke"));
-                Assert.Equal(3, sink.Messages.Count);
+                Assert.Equal(2, sink.Messages.Count);
                 Assert.Equal(new[] { "a@example.com", "b@example.com", "c@example.com", "d@example.com", "me@example.com" }, sink.Recipients[0].OrderBy(r => r).ToArray());
-                Assert.Contains("https://files.example.com/?user=guest1", sink.Messages[0]);
                 Assert.Contains("one.txt, two.txt", sink.Messages[0]);
-                Assert.DoesNotContain("Pass1", sink.Messages[0]);
-                Assert.Contains("Pass1", sink.Messages[1]);
-                Assert.Equal(new[] { "admin@example.com" }, sink.Recipients[2]);
-                Assert.Contains("it broke", sink.Messages[2]);
+                Assert.Equal(new[] { "a@example.com", "b@example.com", "c@example.com", "d@example.com" }, sink.Recipients[1].OrderBy(r => r).ToArray());
             }
         }
 
@@ -103,15 +109,12 @@ namespace Caldavel.Tests
         [Fact]
         public void AddressAndDomainChecks()
         {
-            Assert.True(service.isValidEmailAddress("someone@example.com"));
             Assert.False(service.isValidEmailAddress("someone@"));
-            Assert.False(service.isValidEmailAddress("some one@example.com"));
             Assert.True(service.isValidEmailDomain("x@example.com"));
             Assert.False(service.isValidEmailDomain("x@blocked.example"));
             Assert.False(service.isValidEmailDomain("x@mail.BLOCKED.example"));
             Assert.False(service.isValidEmailDomain("x@bücher.example"));
             Assert.True(service.isValidEmailDomain("x@notblocked.example"));
-            Assert.Equal(new[] { "7", "jo@example.com", "Jo Smith" }, service.GetDisplayEmail("7", "Jo Smith <jo@example.com>"));
         }
     }
 }

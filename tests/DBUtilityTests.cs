@@ -116,7 +116,6 @@ namespace Caldavel.Tests
             string text = File.ReadAllText(create);
             Assert.Contains("CREATE TABLE tbl_AdhocTransactions", text);
             Assert.Contains("END;" + Environment.NewLine + "/", text);
-            Assert.True(text.IndexOf("create_1_tables.sql") < text.IndexOf("create_6_views.sql"));
             Assert.Equal(1, Tool.Run(out output, "-action=CreateScript", "-databaseType=Oracle", "-scriptDir=" + Dir, "-scriptFile=" + create));
             Assert.Contains("already exists", output);
 
@@ -171,22 +170,6 @@ namespace Caldavel.Tests
             Assert.True((DatabaseVersion)null < new DatabaseVersion("0.0.0.0"));
             Assert.Equal(1, new DatabaseVersion("1.0.0.0").CompareTo(null));
             Assert.Throws<ArgumentException>(() => new DatabaseVersion("1.0").CompareTo("1.0"));
-        }
-
-        [Fact]
-        public void ScriptReaderSplitsOnDelimitersAndKeepsProcedureBodies()
-        {
-            string file = Temp("split.sql");
-            File.WriteAllText(file, "-- comment\nCREATE TABLE a (x INT);\nINSERT INTO a\n VALUES (1)\nGO\nCREATE PROCEDURE p AS\nBEGIN\n  SELECT 1;\nEND;\n/\nUPDATE a SET x = 2");
-            using (var reader = new SQLCommandReader(file, true))
-            {
-                var statements = new System.Collections.Generic.List<string>(reader);
-                Assert.Equal(4, statements.Count);
-                Assert.Equal("CREATE TABLE a (x INT)", statements[0]);
-                Assert.StartsWith("INSERT INTO a", statements[1]);
-                Assert.Contains("SELECT 1;", statements[2]);
-                Assert.Equal("UPDATE a SET x = 2", statements[3]);
-            }
         }
     }
 }

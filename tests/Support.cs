@@ -3,14 +3,16 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 
 namespace Caldavel.Tests
 {
-    /// <summary>The PostgreSQL stand-in database that .ci/run starts (role eft, password eft).</summary>
+    /// <summary>The PostgreSQL stand-in that start-services.sh starts (role eft, password eft).</summary>
     static class Db
     {
         public static string Odbc(string database)
@@ -36,13 +38,17 @@ namespace Caldavel.Tests
             }
         }
 
-        public static object Scalar(string database, string sql)
+        public static object Scalar(string database, string sql, params object[] parameters)
         {
             using (var connection = new OdbcConnection(Odbc(database)))
             {
                 connection.Open();
                 using (var command = new OdbcCommand(sql, connection))
+                {
+                    foreach (object parameter in parameters)
+                        command.Parameters.AddWithValue("?", parameter);
                     return command.ExecuteScalar();
+                }
             }
         }
 
@@ -77,6 +83,51 @@ namespace Caldavel.Tests
                 output = process.StandardOutput.ReadToEnd() + error.Result;
                 process.WaitForExit();
                 return process.ExitCode;
+            }
+        }
+    }
+
+    /// <summary>SATBasic.svc on the site that start-services.sh starts, and the mail in its SMTP sink.</summary>
+    static class SiteService
+    {
+        private const string Url = "http://127.0.0.1:8080/SATBasic.svc/";
+        private static readonly XNamespace Soap11 = "http://schemas.xmlsoap.org/soap/envelope/", Contract = "JsonSATBasic";
+
+        public static string Json(string operation, string body)
+        {
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                return client.UploadString(Url + operation, body);
+            }
+        }
+
+        /// <summary>Calls the operation over SOAP 1.1 with parameters given as name, value, ...; answers the result's values.</summary>
+        public static string[] Soap(string operation, params object[] parameters)
+        {
+            var call = new XElement(Contract + operation);
+            for (int i = 0; i < parameters.Length; i += 2)
+                call.Add(new XElement(Contract + (string)parameters[i], parameters[i + 1]));
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
+                client.Headers["SOAPAction"] = "\"JsonSATBasic/SATBasic/" + operation + "\"";
+                XElement result = XElement.Parse(client.UploadString(Url + "soap", new XElement(Soap11 + "Envelope", new XElement(Soap11 + "Body", call)).ToString()))
+                    .Descendants(Contract + operation + "Result").Single();
+                return result.HasElements ? result.Elements().Select(e => e.Value).ToArray() : new[] { result.Value };
+            }
+        }
+
+        /// <summary>Waits for the count of messages in /tmp/adhoc-smtp.log that hold the text.</summary>
+        public static string[] Mails(int count, string text)
+        {
+            for (int i = 0; ; i++)
+            {
+                string[] mails = File.ReadAllText("/tmp/adhoc-smtp.log").Split(new[] { "---------- MESSAGE FOLLOWS ----------" }, StringSplitOptions.None)
+                    .Where(m => m.Contains(text)).ToArray();
+                if (mails.Length >= count || i == 50)
+                    return mails;
+                Thread.Sleep(100);
             }
         }
     }

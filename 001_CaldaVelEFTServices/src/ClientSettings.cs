@@ -12,8 +12,8 @@ namespace CaldaVel.EFTServices
     public class ClientSettings
     {
         /// <summary>
-        /// True when the server address and admin login come from the satConfiguration settings
-        /// (EFTServerIPAddress, EFTServerPort, EFTAdminUsername, EFTAdminPassword).
+        /// Set by User and Site; Connect does not read it and always takes the server address and
+        /// admin login from the satConfiguration settings.
         /// </summary>
         protected bool useConfigurationFile;
 

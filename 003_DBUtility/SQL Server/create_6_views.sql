@@ -1,1 +1,0 @@
-CREATE VIEW vw_AdhocTransactionFiles AS SELECT t.TransactionID, t.Time_stamp, t.TemporaryUserName, t.SenderEmail, f.FileName FROM tbl_AdhocTransactions t INNER JOIN tbl_AdhocTransactionFiles f ON f.TransactionID = t.TransactionID;

@@ -20,11 +20,6 @@ namespace Kajabity.Tools.Java
          this[key] = value;
       }
 
-      public string GetProperty(string key)
-      {
-         return (string)this[key];
-      }
-
       /// <summary>Reads key=value, key:value or "key value" lines; # and ! start comments, a
       /// trailing backslash continues a line.</summary>
       public void Load(Stream stream)

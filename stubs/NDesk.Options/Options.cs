@@ -5,13 +5,10 @@ namespace NDesk.Options
 {
    public class OptionException : System.Exception
    {
-      public OptionException(string message, string optionName, System.Exception innerException)
+      public OptionException(string message, System.Exception innerException)
          : base(message, innerException)
       {
-         OptionName = optionName;
       }
-
-      public string OptionName { get; private set; }
    }
 
    public class OptionSet : Mono.Options.OptionSet
@@ -24,7 +21,7 @@ namespace NDesk.Options
          }
          catch (Mono.Options.OptionException e)
          {
-            throw new OptionException(e.Message, e.OptionName, e);
+            throw new OptionException(e.Message, e);
          }
       }
    }

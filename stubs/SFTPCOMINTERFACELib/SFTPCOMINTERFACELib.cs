@@ -1,6 +1,6 @@
 // Stand-in for EFT Server's COM API SFTPCOMINTERFACELib (the server is a host program and is not
-// rebuilt). Sites, settings levels and the admin login come from eftserver.xml (EFT_STANDIN_CONFIG
-// names another file); users, their settings, folders and permissions live in this process's memory.
+// rebuilt). Sites, settings levels and the admin login come from eftserver.xml; users, their
+// settings, folders and permissions live in this process's memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,9 +31,7 @@ namespace SFTPCOMINTERFACELib
             {
                if (sites == null)
                {
-                  string file = Environment.GetEnvironmentVariable("EFT_STANDIN_CONFIG");
-                  if (string.IsNullOrEmpty(file))
-                     file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eftserver.xml");
+                  string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eftserver.xml");
                   if (!File.Exists(file))
                      file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin", "eftserver.xml");
                   config = XElement.Load(file);
@@ -135,14 +133,14 @@ namespace SFTPCOMINTERFACELib
             var settings = new CIClientSettings(this, user, level) { FullName = fullName };
             settings.SetDescription(description);
             settings.SetEnableAccount(enableAccount);
-            settings.SetPassword(password, passwordType);
+            settings.SetPassword(password);
             users.Add(user, settings);
          }
       }
 
       public void ChangeUserPassword(string user, string password, int passwordType)
       {
-         GetUserSettings(user).SetPassword(password, passwordType);
+         GetUserSettings(user).SetPassword(password);
       }
 
       public void RemoveUser(string user)
@@ -218,22 +216,16 @@ namespace SFTPCOMINTERFACELib
 
       public string Name { get; private set; }
       public string SettingsLevel { get; internal set; }
-      public string PasswordHash { get; private set; }
+      public string Password { get; private set; }
       public string FullName { get; set; }
       public string Email { get; set; }
       public string Custom1 { get; set; }
       public string Custom2 { get; set; }
       public string Custom3 { get; set; }
 
-      internal void SetPassword(string password, int passwordType)
+      internal void SetPassword(string password)
       {
-         if (passwordType == 0)
-         {
-            using (var sha = System.Security.Cryptography.SHA256.Create())
-               PasswordHash = BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(password ?? ""))).Replace("-", "");
-         }
-         else
-            PasswordHash = password;
+         Password = password;
       }
 
       public string GetDescription() { return description; }

@@ -17,7 +17,7 @@ using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace nsoftware.InEDI
 {
-   public enum CertStoreTypes { cstUser, cstMachine, cstPFXFile, cstPFXBlob, cstPEMKeyBlob }
+   public enum CertStoreTypes { cstPEMKeyBlob }
 
    public enum CompressionFormats { cfNone, cfZLIB }
 
@@ -163,7 +163,7 @@ namespace nsoftware.InEDI
       public Certificate SignerCert { get; set; }
       public string IncomingDirectory { get; set; }
       public byte[] RequestB { get; set; }
-      public string Request { get { return Encoding.UTF8.GetString(RequestB); } set { RequestB = Encoding.UTF8.GetBytes(value); } }
+      public string Request { set { RequestB = Encoding.UTF8.GetBytes(value); } }
       public List<EDIAttachment> Attachments { get; } = new List<EDIAttachment>();
       public int ScanResult { get; private set; }
       public string MessageId { get { return Header("Message-ID"); } }

@@ -12,7 +12,6 @@ namespace DBUtility.DatabaseHandler
         String ScriptsSubdirectory { get; }
         void InitializeProperties(DBUtilityOptions pOptions);
         String GetTypedResource(SqlCommand pCommand);
-        String GetTypedResource(String pID);
         String FormatStatementForScript(String pStatement);
         String FormatStatementForDatabase(String pStatement);
         Tuple<DateTime?, String> ResolveOldestTransaction(DatabaseConnection pDatabaseConnection);

@@ -5,12 +5,7 @@ namespace DBUtility.DatabaseProperties
     {
         string ProviderName { get; }
         string UserName { get; }
-        string Password { get; }
-        string ServerName { get; }
-        long? Port { get; }
-        string InstanceName { get; }
         string ConnectionString { get; }
-        long ConnectionTimeoutSeconds { get; }
         string DisplayableConnectionString { get; }
         void InitializeProperties(DBUtilityOptions pOptions);
     }

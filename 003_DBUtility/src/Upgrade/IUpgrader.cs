@@ -6,7 +6,6 @@ namespace DBUtility.Upgrade
     DatabaseVersion UpgradesFrom { get; }
     DatabaseVersion UpgradesTo { get; }
     string Description { get; }
-    IUpgradeEnvironment UpgradeEnvironment { get; set; }
     void Upgrade(IUpgradeEnvironment pUpgradeEnvironment);
     bool VerifyStateForUpgrade(IUpgradeEnvironment pUpgradeEnvironment);
   }
@@ -15,14 +14,9 @@ namespace DBUtility.Upgrade
   internal interface IUpgradeEnvironment
   {
     DatabaseConnection DatabaseConnection { get; }
-    DatabaseHandler.IDatabaseHandler DatabaseHandler { get; }
     DatabaseVersion StartingVersion { get; }
     DatabaseVersion EndingVersion { get; }
     DatabaseVersion IntermediateVersion { get; set; }
     string ScriptsDirectory { get; }
-    string InstallDirectory { get; }
-    string AppDataDirectory { get; }
-    string BackupDirectory { get; }
-    string TempDirectory { get; }
   }
 }

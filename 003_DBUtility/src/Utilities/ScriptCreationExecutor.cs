@@ -22,7 +22,6 @@ namespace DBUtility.Utilities
 
       public void ExecuteSQLFile(string pFileName)
       {
-         writer.WriteLine("-- " + Path.GetFileName(pFileName));
          using (SQLCommandReader reader = new SQLCommandReader(pFileName, true))
          {
             foreach (string statement in reader)
