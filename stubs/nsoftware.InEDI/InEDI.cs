@@ -51,20 +51,16 @@ namespace nsoftware.InEDI
          public char[] GetPassword() { return password.ToCharArray(); }
       }
 
+      /// <summary>A context that holds this certificate with its private key.</summary>
       internal TemporarySecureMimeContext Context()
       {
          var context = new TemporarySecureMimeContext();
-         if (PrivateKey != null)
-         {
-            var store = new Pkcs12StoreBuilder().Build();
-            store.SetKeyEntry("key", new AsymmetricKeyEntry(PrivateKey), new[] { new X509CertificateEntry(X509) });
-            var pfx = new MemoryStream();
-            store.Save(pfx, "p".ToCharArray(), new SecureRandom());
-            pfx.Position = 0;
-            context.Import(pfx, "p");
-         }
-         else
-            context.Import(X509);
+         var store = new Pkcs12StoreBuilder().Build();
+         store.SetKeyEntry("key", new AsymmetricKeyEntry(PrivateKey), new[] { new X509CertificateEntry(X509) });
+         var pfx = new MemoryStream();
+         store.Save(pfx, "p".ToCharArray(), new SecureRandom());
+         pfx.Position = 0;
+         context.Import(pfx, "p");
          return context;
       }
    }
@@ -130,13 +126,13 @@ namespace nsoftware.InEDI
       }
 
       /// <summary>
-      /// The MIC of RFC 4130: over the MIME entity (headers and content, CRLF line ends) of a signed
-      /// payload, over the content alone otherwise; "base64, algorithm".
+      /// The MIC of RFC 4130 and RFC 5402: over the MIME entity (headers and content, CRLF line ends)
+      /// when withHeaders, over the content alone otherwise; "base64, algorithm".
       /// </summary>
-      internal static string ComputeMic(MimeEntity entity, bool signed, string algorithm)
+      internal static string ComputeMic(MimeEntity entity, bool withHeaders, string algorithm)
       {
          var data = new MemoryStream();
-         if (signed)
+         if (withHeaders)
          {
             var options = FormatOptions.Default.Clone();
             options.NewLineFormat = NewLineFormat.Dos;
@@ -148,6 +144,26 @@ namespace nsoftware.InEDI
          return Convert.ToBase64String(hash.ComputeHash(data.ToArray())) + ", " + algorithm;
       }
 
+      /// <summary>True when the message carries at least one signature and each verifies and was made by one of the signers.</summary>
+      internal static bool Verifies(MultipartSigned multipart, IList<Certificate> signers)
+      {
+         try
+         {
+            using (var context = new TemporarySecureMimeContext())
+            {
+               foreach (Certificate signer in signers)
+                  context.Import(signer.X509);
+               DigitalSignatureCollection signatures = multipart.Verify(context);
+               return signatures.Count > 0 && signatures.All(signature => signature.Verify(true) &&
+                  signature.SignerCertificate is SecureMimeDigitalCertificate certificate && signers.Any(signer => signer.X509.Equals(certificate.Certificate)));
+            }
+         }
+         catch (Exception)
+         {
+            return false;
+         }
+      }
+
       internal static string MicAlgorithm(string text)
       {
          return text != null && (text.IndexOf("sha-256", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("sha256", StringComparison.OrdinalIgnoreCase) >= 0) ? "sha-256" : "sha1";
@@ -156,6 +172,9 @@ namespace nsoftware.InEDI
 
    public class As2receiver : As2Base
    {
+      // ScanResult after ProcessRequest, with the RFC 4130 reason that the MDN reports for each failure.
+      private const int Processed = 0, AuthenticationFailed = 1, DecryptionFailed = 2, DecompressionFailed = 3, UnexpectedProcessingError = 4;
+      private static readonly string[] Reasons = { "", "authentication-failed", "decryption-failed", "decompression-failed", "unexpected-processing-error" };
       private readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
       private string mic;
 
@@ -206,10 +225,13 @@ namespace nsoftware.InEDI
 
       /// <summary>
       /// Opens the message (decrypts with Certificate, decompresses, checks the signature against
-      /// SignerCert), then writes the EDI payload and attachments to IncomingDirectory.
+      /// SignerCert), then writes the EDI payload and attachments to IncomingDirectory. ScanResult
+      /// tells CreateMDNReceipt what happened.
       /// </summary>
       public void ProcessRequest()
       {
+         mic = "";
+         ScanResult = UnexpectedProcessingError;
          ParseRequest();
          var raw = new MemoryStream();
          byte[] head = Encoding.ASCII.GetBytes("Content-Type: " + headers["Content-Type"] + "\r\n\r\n");
@@ -218,6 +240,7 @@ namespace nsoftware.InEDI
          raw.Position = 0;
          MimeEntity entity = MimeEntity.Load(raw);
          bool signed = false;
+         MimeEntity micEntity = null;
          string algorithm = MicAlgorithm(Header("Disposition-Notification-Options"));
          CompressionFormat = CompressionFormats.cfNone;
          while (true)
@@ -226,48 +249,69 @@ namespace nsoftware.InEDI
             if (pkcs7 != null && pkcs7.SecureMimeType == SecureMimeType.EnvelopedData)
             {
                if (Certificate == null)
-                  throw new InvalidOperationException("The message is encrypted and no certificate is set");
-               using (var context = Certificate.Context())
-                  entity = pkcs7.Decrypt(context);
+                  throw Refuse(DecryptionFailed, "The message is encrypted and no certificate is set", null);
+               try
+               {
+                  using (var context = Certificate.Context())
+                     entity = pkcs7.Decrypt(context);
+               }
+               catch (Exception e)
+               {
+                  throw Refuse(DecryptionFailed, "The message does not decrypt with the certificate", e);
+               }
+               // Encrypted and not signed: the MIC covers the decrypted headers and content (RFC 4130 7.3.1).
+               if (micEntity == null)
+                  micEntity = entity;
             }
             else if (pkcs7 != null && pkcs7.SecureMimeType == SecureMimeType.CompressedData)
             {
-               using (var context = new TemporarySecureMimeContext())
-                  entity = pkcs7.Decompress(context);
+               try
+               {
+                  using (var context = new TemporarySecureMimeContext())
+                     entity = pkcs7.Decompress(context);
+               }
+               catch (Exception e)
+               {
+                  throw Refuse(DecompressionFailed, "The message does not decompress", e);
+               }
                CompressionFormat = CompressionFormats.cfZLIB;
+               // Compressed only: the MIC covers the uncompressed headers and content (RFC 5402 4.1).
+               if (micEntity == null)
+                  micEntity = entity;
             }
             else if (entity is MultipartSigned)
             {
                var multipart = (MultipartSigned)entity;
                if (SignerCert == null)
-                  throw new InvalidOperationException("The message is signed and no signer certificate is set");
-               using (var context = SignerCert.Context())
-               {
-                  foreach (IDigitalSignature signature in multipart.Verify(context))
-                  {
-                     var signer = signature.SignerCertificate as SecureMimeDigitalCertificate;
-                     if (!signature.Verify(true) || signer == null || !signer.Certificate.Equals(SignerCert.X509))
-                        throw new InvalidOperationException("The signature of the message does not verify against the signer certificate");
-                  }
-               }
+                  throw Refuse(AuthenticationFailed, "The message is signed and no signer certificate is set", null);
+               if (!Verifies(multipart, new[] { SignerCert }))
+                  throw Refuse(AuthenticationFailed, "The signature of the message does not verify against the signer certificate", null);
                entity = multipart[0];
+               // Signed: the MIC covers the signed headers and content, whatever else was applied.
+               if (!signed)
+                  micEntity = entity;
                signed = true;
                if (multipart.ContentType.Parameters.Contains("micalg"))
                   algorithm = MicAlgorithm(multipart.ContentType.Parameters["micalg"]);
-               mic = ComputeMic(entity, true, algorithm);
             }
             else
                break;
          }
          var parts = entity is Multipart ? ((Multipart)entity).OfType<MimePart>().ToList() : new List<MimePart> { (MimePart)entity };
-         if (!signed)
-            mic = ComputeMic(parts[0], false, algorithm);
+         string received = micEntity != null ? ComputeMic(micEntity, true, algorithm) : ComputeMic(parts[0], false, algorithm);
          Directory.CreateDirectory(IncomingDirectory);
          EDIData = new EDIData { EDIType = parts[0].ContentType.MimeType, Filename = Save(parts[0], 0) };
          Attachments.Clear();
          for (int i = 1; i < parts.Count; i++)
             Attachments.Add(new EDIAttachment { ContentType = parts[i].ContentType.MimeType, Filename = Save(parts[i], i) });
-         ScanResult = 0;
+         mic = received;
+         ScanResult = Processed;
+      }
+
+      private InvalidOperationException Refuse(int scanResult, string message, Exception cause)
+      {
+         ScanResult = scanResult;
+         return new InvalidOperationException(message, cause);
       }
 
       private string Save(MimePart part, int index)
@@ -281,12 +325,16 @@ namespace nsoftware.InEDI
          return path;
       }
 
-      /// <summary>An unsigned MDN (multipart/report) that reports the message processed, with its MIC.</summary>
+      /// <summary>
+      /// An unsigned MDN (multipart/report) that reports the message processed, with its MIC, or
+      /// processed/error with the reason of the failure that ScanResult records.
+      /// </summary>
       public void CreateMDNReceipt(string mdnHeaders, string mdnContent, string text)
       {
          string boundary = "mdn-" + Guid.NewGuid().ToString("N");
          string disposition = "Reporting-UA: AS2 receiver\r\nOriginal-Recipient: rfc822; " + AS2To + "\r\nFinal-Recipient: rfc822; " + AS2To +
-            "\r\nOriginal-Message-ID: " + MessageId + "\r\nDisposition: automatic-action/MDN-sent-automatically; processed\r\nReceived-Content-MIC: " + mic + "\r\n";
+            "\r\nOriginal-Message-ID: " + MessageId + "\r\nDisposition: automatic-action/MDN-sent-automatically; " +
+            (ScanResult == Processed ? "processed\r\nReceived-Content-MIC: " + mic : "processed/error: " + Reasons[ScanResult]) + "\r\n";
          string content = "--" + boundary + "\r\nContent-Type: text/plain\r\n\r\n" + text + "\r\n--" + boundary +
             "\r\nContent-Type: message/disposition-notification\r\n\r\n" + disposition + "\r\n--" + boundary + "--\r\n";
          string mdn = "AS2-From: " + AS2To + "\r\nAS2-To: " + AS2From + "\r\nMessage-ID: <" + Guid.NewGuid().ToString("N") + "@" + System.Net.Dns.GetHostName() +
@@ -329,7 +377,10 @@ namespace nsoftware.InEDI
          }
       }
 
-      /// <summary>Checks that the MDN reports the message processed with the original content's MIC.</summary>
+      /// <summary>
+      /// Checks that a signed MDN verifies against the partner's certificate (RecipientCerts) and
+      /// that the MDN reports the message processed with the original content's MIC.
+      /// </summary>
       public void VerifyReceipt()
       {
          var raw = new MemoryStream();
@@ -339,7 +390,11 @@ namespace nsoftware.InEDI
          raw.Position = 0;
          MimeEntity entity = MimeEntity.Load(raw);
          if (entity is MultipartSigned)
+         {
+            if (!Verifies((MultipartSigned)entity, RecipientCerts))
+               throw new InvalidOperationException("The signature of the receipt does not verify against the partner's certificate");
             entity = ((MultipartSigned)entity)[0];
+         }
          var report = entity as Multipart;
          var notification = report == null ? null : report.OfType<MimePart>().FirstOrDefault(p => p.ContentType.MimeType == "message/disposition-notification");
          if (notification == null)
