@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using DBUtility;
-using DBUtility.Utilities;
 using Xunit;
 
 namespace Caldavel.Tests
