@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Principal;
+using System.Threading;
 using CaldaVel.EFTAdhoc.Services;
 using CaldaVel.EFTServices;
 using Xunit;
@@ -24,9 +26,9 @@ namespace Caldavel.Tests
         {
             string name = SiteService.Json("GenerateUsername", "{}").Trim('"');
             Assert.Equal(8, name.Length);
-            string password = SiteService.Json("GeneratePassword", "{\"username\":\"ab\"}").Trim('"');
-            Assert.Equal(10, password.Length);
-            Assert.DoesNotContain("ab", password.ToLowerInvariant());
+            var refused = Assert.Throws<System.Net.WebException>(() => SiteService.Json("GeneratePassword", "{\"username\":\"ab\"}"));
+            using (var reader = new StreamReader(refused.Response.GetResponseStream()))
+                Assert.Contains("Demand for principal refused", reader.ReadToEnd());
             Assert.Equal("true", SiteService.Json("isValidEmailAddress", "{\"email\":\"someone@example.com\"}"));
             Assert.Equal("false", SiteService.Json("isValidEmailAddress", "{\"email\":\"some one@example.com\"}"));
             Assert.Equal("true", SiteService.Json("isValidEmailDomain", "{\"email\":\"x@example.com\"}"));
@@ -85,10 +87,11 @@ namespace Caldavel.Tests
             using (var sink = new SmtpSink())
             {
                 Assert.True(service.SendEmailNotifications("guest1", "Pass1", "a@example.com,b@example.com", "me@example.com", "c@example.com", "d@example.com",
-                    "Files for you", "Hello", true, true, "/Usr/x/one.txt|/Usr/x/two.txt"));
+                    "Files for you", "Hello", true, true, "/Usr/x/one.txt||/Usr/x/two.txt|"));
                 Assert.Equal(2, sink.Messages.Count);
                 Assert.Equal(new[] { "a@example.com", "b@example.com", "c@example.com", "d@example.com", "me@example.com" }, sink.Recipients[0].OrderBy(r => r).ToArray());
                 Assert.Contains("one.txt, two.txt", sink.Messages[0]);
+                Assert.DoesNotContain("two.txt,", sink.Messages[0]);
                 Assert.Equal(new[] { "a@example.com", "b@example.com", "c@example.com", "d@example.com" }, sink.Recipients[1].OrderBy(r => r).ToArray());
             }
         }
@@ -104,6 +107,23 @@ namespace Caldavel.Tests
             Assert.Equal(name, permission.Client);
             Assert.True(permission.FileUpload && permission.FileDownload && permission.FileDelete);
             Assert.False(permission.FileAppend || permission.FileRename || permission.DirList);
+        }
+
+        [Fact]
+        public void PasswordOnlyForAnAuthenticatedCaller()
+        {
+            IPrincipal caller = Thread.CurrentPrincipal;
+            try
+            {
+                Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("ab", "Forms"), null);
+                string password = service.GeneratePassword("ab");
+                Assert.Equal(10, password.Length);
+                Assert.DoesNotContain("ab", password.ToLowerInvariant());
+            }
+            finally
+            {
+                Thread.CurrentPrincipal = caller;
+            }
         }
 
         [Fact]

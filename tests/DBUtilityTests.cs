@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using DBUtility;
+using DBUtility.DatabaseHandler;
 using Xunit;
 
 namespace Caldavel.Tests
@@ -95,6 +96,8 @@ namespace Caldavel.Tests
             Assert.Equal(2, Convert.ToInt32(Db.Scalar("dbu_upgrade", "SELECT Status FROM tbl_Transfers WHERE TransferID = 't1'")));
             Assert.Equal(1, Convert.ToInt32(Db.Scalar("dbu_upgrade", "SELECT Status FROM tbl_Transfers WHERE TransferID = 't2'")));
             Assert.Contains("Upgrading the database from version 5.0.0.0 to version 6.0.0.0", File.ReadAllText(log));
+            Assert.Contains(";PWD=********", File.ReadAllText(log));
+            Assert.DoesNotContain("PWD=eft", File.ReadAllText(log));
 
             // 2.0.0.0 -> 3.0.0.0 holds a T-SQL procedure that PostgreSQL refuses.
             Db.Execute("dbu_upgrade", "UPDATE TBL_SCHEMA_VERSION SET VERSION = '2.0.0.0'", "DROP TABLE tbl_Groups");
@@ -142,9 +145,46 @@ namespace Caldavel.Tests
             Assert.Equal(0, Tool.Run(out output, "-optionsFile=" + options, "-verbose"));
             Assert.Contains("The database has not been initialized.", output);
             Assert.Contains("DBUtility.HandleAction(): Handling action: CheckVersion", output);
+            string readOnly = Path.Combine(Dir, "readonly-options.properties");
+            File.WriteAllText(readOnly, File.ReadAllText(options));
+            Chattr("+i", readOnly);
+            try { Assert.Equal(0, Tool.Run(out output, "-optionsFile=" + readOnly)); }
+            finally { Chattr("-i", readOnly); }
+            Assert.Contains("The database has not been initialized.", output);
             File.WriteAllText(options, "action=\\u12\n");
             Assert.Equal(2, Tool.Run(out output, "-optionsFile=" + options));
             Assert.Contains("Failed to load the options file", output);
+        }
+
+        private static void Chattr(string flag, string file)
+        {
+            using (var process = System.Diagnostics.Process.Start("chattr", flag + " " + file))
+                process.WaitForExit();
+        }
+
+        [Fact]
+        public void SeparateConnectionOptionsMakeTheConnectionString()
+        {
+            string output;
+            Assert.Equal(3, Tool.Run(out output, "-action=CheckVersion", "-databaseType=SQLServer", "-serverName=127.0.0.1", "-port=1",
+                "-authenticationType=SQLServer", "-userName=sa", "-password=", "-connectionTimeout=2"));
+            Assert.Contains("Failed to connect to the database using: Data Source=127.0.0.1,1;Integrated Security=False;User ID=sa;Password=;", output);
+            Assert.Equal(3, Tool.Run(out output, "-action=CheckVersion", "-databaseType=Oracle", "-serverName=dbhost", "-instanceName=ORCL",
+                "-userName=a;b", "-password=secret"));
+            Assert.Contains("(SERVICE_NAME=ORCL)));Persist Security Info=true;User Id=\"a;b\";Password=********", output);
+
+            // Initialized again, the properties take the new options only.
+            IDatabaseHandler handler = DatabaseHandlerFactory.GetDatabaseHandler(DatabaseType.SQLServer);
+            var options = new DBUtilityOptions();
+            options.SetOption(DBUtilityOption.ServerName, "first");
+            options.SetOption(DBUtilityOption.Port, "1500");
+            options.SetOption(DBUtilityOption.AuthenticationType, "Windows");
+            handler.InitializeProperties(options);
+            options = new DBUtilityOptions();
+            options.SetOption(DBUtilityOption.ServerName, "second");
+            options.SetOption(DBUtilityOption.AuthenticationType, "Windows");
+            handler.InitializeProperties(options);
+            Assert.StartsWith("Data Source=second;", handler.DatabaseProperties.ConnectionString);
         }
 
         [Fact]

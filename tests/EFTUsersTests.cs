@@ -69,6 +69,15 @@ namespace Caldavel.Tests
             user = UserHelper.GetDetail(SiteName, name);
             Assert.True(user.Enable.Inherited);
             Assert.Equal("d2", user.Description);
+
+            // A user made on the server itself has no expiration date of its own.
+            string made = NewName();
+            var server = new CIServer();
+            server.ConnectEx("127.0.0.1", 1100, "admin", "adminpass");
+            server.GetSite(SiteName).CreateUserEx(made, "pw", 0, "", "", false, false, null, SFTPAdvBool.SFTPAdvBool_TRUE_OVERRIDABLE);
+            user = UserHelper.GetDetail(SiteName, made);
+            Assert.False(user.CanExpire);
+            Assert.Equal(default(DateTime), user.ExpirationDate);
         }
 
         [Fact]
@@ -101,6 +110,9 @@ namespace Caldavel.Tests
             Assert.True(listed.ConnectionsSettings.HTTP.Value);
             new User(SiteName, name).Delete();
             Assert.False(new User(SiteName, name).Exist());
+
+            var unsaved = new User(SiteName, NewName()) { Password = "pw", UserSettingTemplate = "No such level" };
+            Assert.Throws<ArgumentException>(() => unsaved.SaveGeneralSettings());
             Assert.DoesNotContain(new Site(SiteName).GetAllUserNames(), n => n == name);
         }
 

@@ -243,6 +243,12 @@ namespace Caldavel.Tests
             Assert.True(site.ReadOnly("PasswordEmailOffset"));
             site.Choose("EmailBehavior", "4");
             Assert.False(site.ReadOnly("PasswordEmailOffset"));
+
+            // The tab was opened by a post back: its required fields are still checked.
+            site.Type("FileServerHostURL", "");
+            site["btnSaveAdvanced"].Click();
+            Assert.True(site["callout_rfvFileServerHostURL"].Displayed);
+            Assert.Equal(before, File.ReadAllText(AdminSite.WebConfig));
         }
 
         [Fact]

@@ -104,9 +104,9 @@ namespace CaldaVel.EFTServices
                     // The out argument reports the date itself; a null date is read as the value
                     // being inherited rather than set on the user.
                     Expire.SetValue(Connection.IUserSetting.GetExpirationDate(out bc), bc != null);
-                    // Casting a null bc to DateTime throws, so a user whose expiry is inherited
-                    // makes this load fail after Close has run.
-                    ExpirationDate = (DateTime)bc;
+                    // A user with no own expiration date keeps the default date.
+                    if (bc != null)
+                        ExpirationDate = (DateTime)bc;
                     FullName = Connection.IUserSetting.FullName;
                     Email = Connection.IUserSetting.Email;
                     CustomField1 = Connection.IUserSetting.Custom1;
@@ -330,9 +330,10 @@ namespace CaldaVel.EFTServices
                     }
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    GlobalFunction.Log(string.Format("User.SaveGeneralSettings "), LogLevelTypes.Error);
+                    GlobalFunction.Log(string.Format("User.SaveGeneralSettings failed with {0}", ex.ToString()), LogLevelTypes.Error);
+                    throw;
                 }
             }
             finally

@@ -295,7 +295,7 @@ namespace CaldaVel.EFTServices
 
 
             // Creates the user when it does not exist, with the given password; failures in the
-            // general settings part are logged rather than thrown.
+            // general settings part are logged and thrown.
             clientsettings.Save();
             Trace.Unindent();
             Trace.TraceInformation("END-> GetDetail() ");

@@ -426,7 +426,8 @@ public partial class _Default : System.Web.UI.Page
         Regex r = new Regex(expression, RegexOptions.IgnoreCase);
         IdnMapping punycode = new IdnMapping();
         Match m = r.Match(domain);
-        string retVal = m.Groups[1].ToString() + punycode.GetUnicode(m.Groups[2].ToString()) + m.Groups[3].ToString();
+        string host = m.Groups[2].ToString();
+        string retVal = m.Groups[1].ToString() + (host.Length > 0 ? punycode.GetUnicode(host) : host) + m.Groups[3].ToString();
         return retVal;
      }
     private string StringToPunycode(string domain)
@@ -435,7 +436,8 @@ public partial class _Default : System.Web.UI.Page
         Regex r = new Regex(expression, RegexOptions.IgnoreCase);
         Match m = r.Match(domain);
         IdnMapping punycode = new IdnMapping();
-        string retVal = m.Groups[1].ToString() + punycode.GetAscii(m.Groups[2].ToString()) + m.Groups[3].ToString();
+        string host = m.Groups[2].ToString();
+        string retVal = m.Groups[1].ToString() + (host.Length > 0 ? punycode.GetAscii(host) : host) + m.Groups[3].ToString();
         return retVal;
      }
     private string ListUnicodeToPunycode(string domainlist)
@@ -794,10 +796,12 @@ public partial class _Default : System.Web.UI.Page
             ShowKeysWithoutHelp();
         }
 
+        // Validators made at run time are made again on every request, post backs included.
+        LoadRequiredFields();
+
         if (!Page.IsPostBack)
         {
             LoadSettings(phGeneral);
-            LoadRequiredFields();
 
             btnSaveGeneral.Attributes.Add("onclick", "Page_ClientValidate();if(Page_IsValid){ShowModal();}");
             btnSaveAdvanced.Attributes.Add("onclick", "ShowModal();");

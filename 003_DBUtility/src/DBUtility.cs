@@ -218,15 +218,19 @@ namespace DBUtility {
       schemaManager.InitializeProperties( pOptions );
       DatabaseManager dbManager = DatabaseManager.NewInstance( schemaManager, pOptions );
       dbManager.ConnectToDatabaseServer();
-      // Throws for Error, Uninitialized and VersionNewer states, so only an older or current
-      // database gets this far; the connection opened above is then not closed here.
-      ProcessDatabaseState( dbManager );
-      // A current database is left unchanged, and the state after the upgrade is the one recorded
-      // below.
-      if ( DatabaseState.VersionOlder.Equals( dbManager.DatabaseState )) {
-        dbManager.UpgradeDatabase();
+      try {
+        // Throws for Error, Uninitialized and VersionNewer states, so only an older or current
+        // database gets this far; the connection is closed in either case.
+        ProcessDatabaseState( dbManager );
+        // A current database is left unchanged, and the state after the upgrade is the one recorded
+        // below.
+        if ( DatabaseState.VersionOlder.Equals( dbManager.DatabaseState )) {
+          dbManager.UpgradeDatabase();
+        }
       }
-      dbManager.DisconnectFromDatabaseServer();
+      finally {
+        dbManager.DisconnectFromDatabaseServer();
+      }
       // Records the third value as false because this action does not check prerequisites.
       RecordDatabaseState( pOptions, dbManager.DatabaseState, false );
     } // HandleActionUpgradeSchema()
@@ -357,11 +361,15 @@ namespace DBUtility {
       schemaManager.InitializeProperties( pOptions );
       DatabaseManager dbManager = DatabaseManager.NewInstance( schemaManager, pOptions );
       dbManager.ConnectToDatabaseServer();
-      ProcessDatabaseState( dbManager );
-      if ( DatabaseState.VersionOlder.Equals( dbManager.DatabaseState )) {
-        dbManager.GenerateUpgradeScript( ScriptLog.Log );
+      try {
+        ProcessDatabaseState( dbManager );
+        if ( DatabaseState.VersionOlder.Equals( dbManager.DatabaseState )) {
+          dbManager.GenerateUpgradeScript( ScriptLog.Log );
+        }
       }
-      dbManager.DisconnectFromDatabaseServer();
+      finally {
+        dbManager.DisconnectFromDatabaseServer();
+      }
       RecordDatabaseState( pOptions, dbManager.DatabaseState, false );
     } // HandleActionUpgradeScript()
 
@@ -393,8 +401,13 @@ namespace DBUtility {
       dbManager.ConnectToDatabaseServer();
       // The result is recorded as HasPrerequisitesFailure, so per the parameter, true means at
       // least one prerequisite failed.
-      bool previewResult = dbManager.PreviewDatabaseUpgrade();
-      dbManager.DisconnectFromDatabaseServer();
+      bool previewResult;
+      try {
+        previewResult = dbManager.PreviewDatabaseUpgrade();
+      }
+      finally {
+        dbManager.DisconnectFromDatabaseServer();
+      }
       RecordDatabaseState( pOptions, dbManager.DatabaseState, previewResult );
     } // HandleActionUpgradePreview()
 
@@ -557,14 +570,14 @@ namespace DBUtility {
         }
       }
       // Write the error
-      using ( StreamWriter errorFile = new StreamWriter( errorFilename )) {
-        try {
+      try {
+        using ( StreamWriter errorFile = new StreamWriter( errorFilename )) {
           errorFile.WriteLine( pError );
-        }
-        catch ( IOException e ) {
-          log.Error( "Failed to write error \"" + pError + "\" to error file \"" + file.FullName + "\"", e );
-        }
-      } // using errorFile
+        } // using errorFile
+      }
+      catch ( System.Exception e ) {
+        log.Error( "Failed to write error \"" + pError + "\" to error file \"" + file.FullName + "\"", e );
+      }
     } // WriteLastError()
 
     /**

@@ -180,7 +180,7 @@ namespace DBUtility {
       try {
         // A missing or unreadable file that gets past the existence check throws an IOException,
         // which is not caught here; only parse errors are turned into an invalid-arguments error.
-        using ( FileStream fileStream = new FileStream( filename, FileMode.Open )) {
+        using ( FileStream fileStream = new FileStream( filename, FileMode.Open, FileAccess.Read )) {
           props.Load( fileStream );
         }
       }

@@ -92,10 +92,10 @@ namespace DBUtility
         private string BackupDirectory { get { return ResolveDirectoryOption(DBUtilityOption.BackupDir); } }
         /// <summary>
         /// Built by plain concatenation with a backslash, which is why ResolveDirectoryOption
-        /// strips a trailing backslash; for example an installer directory of C:\App\ gives
+        /// strips a trailing backslash; for example an installation directory of C:\App\ gives
         /// C:\App\Temp.
         /// </summary>
-        private string TempDirectory { get { return InstallerDirectory + "\\" + RELATIVE_EFT_TEMP_DIR; } }
+        private string TempDirectory { get { return InstallationDirectory + "\\" + RELATIVE_EFT_TEMP_DIR; } }
 
         /// <summary>
         /// Provides a human-readable description of the current database state.
@@ -300,8 +300,16 @@ namespace DBUtility
                 // written to the log as long as it appears verbatim.
                 log.Info("Connecting to database using connection string: " + databaseHandler.DatabaseProperties.DisplayableConnectionString);
                 DbConnection connection = factory.CreateConnection();
-                connection.ConnectionString = conn;
-                connection.Open();
+                try
+                {
+                    connection.ConnectionString = conn;
+                    connection.Open();
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
 
                 databaseConnection = new DatabaseConnection(databaseHandler, factory, connection);
             }
@@ -547,8 +555,8 @@ namespace DBUtility
                 // This leaves the shared connection in script mode, so later preview steps and any
                 // upgrade on this manager write to the log instead of executing.
                 environment.DatabaseConnection.ScriptLog = ScriptLog.Log;
-                // The two results are combined with OR, so the preview passes if either the user
-                // check or the upgrade-state check succeeds.
+                // Both checks answer true for a problem found, so the two are combined with OR: the
+                // preview reports a prerequisite failure if either check finds one.
                 validateResult |= upgradeProcessor.VerifyStateForUpgrade(environment);
             }
 

@@ -105,6 +105,10 @@ namespace DBUtility
             throw new DBUtilityException(DBUtilityErrorType.GeneralError, 
                String.Format(CultureInfo.CurrentCulture, Resources.DBUtilityStrings.UnableToResolveScriptsDirErrorMessage, DBUtilityOption.ScriptDir.GetCommandLineArgument()));
          }
+         finally
+         {
+            eftConfigKey.Close();
+         }
       }
 
       /// <summary>

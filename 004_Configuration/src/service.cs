@@ -109,6 +109,8 @@ public class SATBasic : ISATBasic
     /// <returns>A string.</returns>
     public String GeneratePassword(string username)
     {
+        // The contract's PrincipalPermission attribute is not enforced on an interface method.
+        new System.Security.Permissions.PrincipalPermission(null, null, true).Demand();
         return CaldaVel.EFTAdhoc.Services.EFTAdhoc.GeneratePassword(username);
     }
 
@@ -196,7 +198,10 @@ public class SATBasic : ISATBasic
         {
             foreach (string e in arTemporaryUploadedFiles.Split('|'))
             {
-                lstTempUploadedFiles.Add(new EFTFileInfo(e));
+                if (!String.IsNullOrEmpty(e))
+                {
+                    lstTempUploadedFiles.Add(new EFTFileInfo(e));
+                }
             }
         }
         else

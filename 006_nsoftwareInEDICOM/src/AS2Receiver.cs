@@ -31,13 +31,15 @@ namespace nsoftware.InEDI.COM
       try
       {
         RegistryKey rkLocal = Registry.LocalMachine;
-        RegistryKey rkAS2Settings = rkLocal.OpenSubKey("SOFTWARE\\CaldaVel Inc.\\EFT Server 5.0\\AS2");
-        // If the key or value is absent, a NullReferenceException here is swallowed by the empty
-        // catch below.
-        string strSetting = rkAS2Settings.GetValue("LogDirectory").ToString();
-        lock (locker())
+        using (RegistryKey rkAS2Settings = rkLocal.OpenSubKey("SOFTWARE\\CaldaVel Inc.\\EFT Server 5.0\\AS2"))
         {
-          m_receiver.LogDirectory = strSetting;
+          // If the key or value is absent, a NullReferenceException here is swallowed by the empty
+          // catch below.
+          string strSetting = rkAS2Settings.GetValue("LogDirectory").ToString();
+          lock (locker())
+          {
+            m_receiver.LogDirectory = strSetting;
+          }
         }
       }
       catch (Exception) { }

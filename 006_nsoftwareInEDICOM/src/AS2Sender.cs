@@ -31,12 +31,14 @@ namespace nsoftware.InEDI.COM
       try
       {
         RegistryKey rkLocal = Registry.LocalMachine;
-        RegistryKey rkAS2Settings = rkLocal.OpenSubKey("SOFTWARE\\CaldaVel Inc.\\EFT Server 5.0\\AS2");
-        // A missing key or value throws here and is ignored, so no log folder is set.
-        string strSetting = rkAS2Settings.GetValue("LogDirectory").ToString();
-        lock (locker())
+        using (RegistryKey rkAS2Settings = rkLocal.OpenSubKey("SOFTWARE\\CaldaVel Inc.\\EFT Server 5.0\\AS2"))
         {
-          m_sender.LogDirectory = strSetting;
+          // A missing key or value throws here and is ignored, so no log folder is set.
+          string strSetting = rkAS2Settings.GetValue("LogDirectory").ToString();
+          lock (locker())
+          {
+            m_sender.LogDirectory = strSetting;
+          }
         }
       }
       catch (Exception) { }

@@ -205,7 +205,7 @@ namespace SFTPCOMINTERFACELib
       private string description;
       private string homeDir;
       private bool expires;
-      private DateTime expirationDate;
+      private object expirationDate;
 
       internal CIClientSettings(CISite site, string name, string level)
       {
@@ -231,7 +231,7 @@ namespace SFTPCOMINTERFACELib
       public string GetDescription() { return description; }
       public void SetDescription(string value) { description = value; }
 
-      /// <summary>Returns whether the account expires; the date comes back in pDate.</summary>
+      /// <summary>Returns whether the account expires; the date comes back in pDate, null while the user has none of its own.</summary>
       public bool GetExpirationDate(out object pDate)
       {
          pDate = expirationDate;

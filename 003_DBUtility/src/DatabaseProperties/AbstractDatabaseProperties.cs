@@ -124,7 +124,7 @@ namespace DBUtility.DatabaseProperties
                 {
                     return null;
                 }
-                else if (password == null)
+                else if (string.IsNullOrEmpty(password))
                 {
                     return connectionString;
                 }
@@ -154,12 +154,32 @@ namespace DBUtility.DatabaseProperties
                 throw new ArgumentNullException("pOptions");
             }
 
-            // With a full connection string, ServerName, Port, user and password stay unset and
-            // the password is not masked in display output.
+            // Re-initialization starts again from the defaults, so that a connection string, port or
+            // timeout of an earlier call is not kept.
+            connectionString = null;
+            port = null;
+            connectionTimeoutSeconds = DEFAULT_INITIAL_CONNECT_TIMEOUT_SECONDS;
+
+            // With a full connection string, ServerName, Port and user stay unset; the password is
+            // read from the string so that display output masks it.
             if (pOptions.HasOption(DBUtilityOption.ConnectionString))
             {
                 // If a connection string is supplied, simply use it.
                 connectionString = pOptions.GetOption(DBUtilityOption.ConnectionString);
+                password = null;
+                try
+                {
+                    DbConnectionStringBuilder builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
+                    object value;
+                    if (builder.TryGetValue("Password", out value) || builder.TryGetValue("PWD", out value))
+                    {
+                        password = (string)value;
+                    }
+                }
+                catch (ArgumentException)
+                {
+                    // A string that does not parse is left to the provider, which reports the failed connection.
+                }
 
                 log.Debug("AbstractDatabaseProperties.InitializeProperties(): A full connection string has been specified, skipping verification of specific connection arguments.");
             }

@@ -87,8 +87,7 @@ namespace DBUtility.DatabaseProperties
             UserName = GetRequiredOption(pOptions, DBUtilityOption.UserName);
             Password = GetRequiredOption(pOptions, DBUtilityOption.Password);
 
-            // Must run after all properties are set, because ConstructConnectionString reads them;
-            // on re-initialization an existing string is kept.
+            // Must run after all properties are set, because ConstructConnectionString reads them.
             InitializeConnectionString();
         }
 
@@ -138,9 +137,10 @@ namespace DBUtility.DatabaseProperties
             StringBuilder connectionStringBuilder = new StringBuilder("Data Source=(DESCRIPTION=");
             connectionStringBuilder.AppendFormat("(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST={0})(PORT={1})))", tempServerName, tempPort);
             connectionStringBuilder.AppendFormat("(CONNECT_DATA=(SERVICE_NAME={0})));", InstanceName);
-            // User and password are inserted without quoting, so values containing ; or = would
-            // change the meaning of the string.
-            connectionStringBuilder.AppendFormat("Persist Security Info=true;User Id={0};Password={1}", this.UserName, this.Password);
+            // User and password are quoted where needed, so values containing ; or = stay one value.
+            connectionStringBuilder.Append("Persist Security Info=true");
+            DbConnectionStringBuilder.AppendKeyValuePair(connectionStringBuilder, "User Id", this.UserName);
+            DbConnectionStringBuilder.AppendKeyValuePair(connectionStringBuilder, "Password", this.Password);
 
             return connectionStringBuilder.ToString();
         }

@@ -12,7 +12,7 @@ namespace CaldaVel.SAT.Configuration
 
         protected override object GetElementKey(ConfigurationElement element)
         {
-            return (AppSetting)element;
+            return ((AppSetting)element).Key;
         }
 
         public void Insert(AppSetting element)
