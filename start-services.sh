@@ -14,7 +14,7 @@ if [ "$(psql_admin "SELECT 1 FROM pg_database WHERE datname='eftdb'")" != 1 ]; t
   PGPASSWORD=eft psql -q -h 127.0.0.1 -U eft -d eftdb -c "CREATE DOMAIN datetime AS timestamp"
   # The schema from DBUtility's CreateScript (README); the T-SQL procedure is refused by PostgreSQL.
   rm -f /tmp/eftdb-create.sql
-  (cd 003_DBUtility/bin/Debug && MONO_IOMAP=all mono DBUtility.exe -action=CreateScript -databaseType=SQLServer -scriptDir=. -scriptFile=/tmp/eftdb-create.sql >/dev/null)
+  (cd DBUtility/bin/Debug && MONO_IOMAP=all mono DBUtility.exe -action=CreateScript -databaseType=SQLServer -scriptDir=. -scriptFile=/tmp/eftdb-create.sql >/dev/null)
   sed 's/^GO$/;/' /tmp/eftdb-create.sql | PGPASSWORD=eft psql -q -h 127.0.0.1 -U eft -d eftdb >/dev/null 2>&1
 fi
 [ "${1:-web}" = db ] && exit 0
