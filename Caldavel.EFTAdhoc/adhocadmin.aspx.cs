@@ -344,7 +344,7 @@ public partial class _Default : System.Web.UI.Page
                             {
                                 string domainstring = "";
                                 // check for single vs multuple domains
-                                string[] domains = iAppSetting.Value.ToString().Split(Convert.ToChar(","));
+                                string[] domains = iAppSetting.Value.Split(Convert.ToChar(","));
                                 foreach (string line in domains)
                                 {
                                     if (line.Trim().Length > 0)
@@ -458,8 +458,8 @@ public partial class _Default : System.Web.UI.Page
     private void SaveSettings(Control parentControl)
     {
         IAppSetting iAppSetting = null;
-        IAppSetting iAppSetting2 = null;
-	    string uSermask=string.Empty;
+        IAppSetting useLogFilesSetting = null;
+	    string permissionMask=string.Empty;
         foreach (Control ctl in parentControl.Controls)
         {
             if (!string.IsNullOrEmpty(ctl.ID))
@@ -485,33 +485,33 @@ public partial class _Default : System.Web.UI.Page
 			    {
 				    if (iAppSetting.Key == "DefaultPermissionMask")
 				    {
-					    uSermask = (DefaultPermissionMask_Upload.Checked)?"x":"-"; 
-					    uSermask += (DefaultPermissionMask_Download.Checked)?"x":"-"; 
-					    uSermask += (DefaultPermissionMask_Append.Checked)?"x":"-"; 
-					    uSermask += (DefaultPermissionMask_Delete.Checked)?"x":"-"; 
-					    uSermask += (DefaultPermissionMask_Rename.Checked)?"x":"-"; 
-					    uSermask += "-";
-					    uSermask += (DefaultPermissionMask_CreateFolder.Checked)?"x":"-";
-					    uSermask += (DefaultPermissionMask_DeleteFolder.Checked)?"x":"-";
-					    uSermask += (DefaultPermissionMask_ShowFilesAndFolders.Checked)?"x":"-";
-					    uSermask += (DefaultPermissionMask_ShowHiddenFiles.Checked)?"x":"-";
-					    uSermask += (DefaultPermissionMask_ShowReadOnlyFiles.Checked)?"x":"-";
-					    iAppSetting.Value = uSermask;
+					    permissionMask = (DefaultPermissionMask_Upload.Checked)?"x":"-"; 
+					    permissionMask += (DefaultPermissionMask_Download.Checked)?"x":"-"; 
+					    permissionMask += (DefaultPermissionMask_Append.Checked)?"x":"-"; 
+					    permissionMask += (DefaultPermissionMask_Delete.Checked)?"x":"-"; 
+					    permissionMask += (DefaultPermissionMask_Rename.Checked)?"x":"-"; 
+					    permissionMask += "-";
+					    permissionMask += (DefaultPermissionMask_CreateFolder.Checked)?"x":"-";
+					    permissionMask += (DefaultPermissionMask_DeleteFolder.Checked)?"x":"-";
+					    permissionMask += (DefaultPermissionMask_ShowFilesAndFolders.Checked)?"x":"-";
+					    permissionMask += (DefaultPermissionMask_ShowHiddenFiles.Checked)?"x":"-";
+					    permissionMask += (DefaultPermissionMask_ShowReadOnlyFiles.Checked)?"x":"-";
+					    iAppSetting.Value = permissionMask;
 				    }
 				    else if (iAppSetting.Key == "UploadPermissionMask")
 				    {
-					    uSermask = (UploadPermissionMask_Upload.Checked)?"x":"-"; 
-					    uSermask += (UploadPermissionMask_Download.Checked)?"x":"-"; 
-					    uSermask += (UploadPermissionMask_Append.Checked)?"x":"-"; 
-					    uSermask += (UploadPermissionMask_Delete.Checked)?"x":"-"; 
-					    uSermask += (UploadPermissionMask_Rename.Checked)?"x":"-"; 
-					    uSermask += "-";
-					    uSermask += (UploadPermissionMask_CreateFolder.Checked)?"x":"-";
-					    uSermask += (UploadPermissionMask_DeleteFolder.Checked)?"x":"-";
-					    uSermask += (UploadPermissionMask_ShowFilesAndFolders.Checked)?"x":"-";
-					    uSermask += (UploadPermissionMask_ShowHiddenFiles.Checked)?"x":"-";
-					    uSermask += (UploadPermissionMask_ShowReadOnlyFiles.Checked)?"x":"-";
-					    iAppSetting.Value = uSermask;
+					    permissionMask = (UploadPermissionMask_Upload.Checked)?"x":"-"; 
+					    permissionMask += (UploadPermissionMask_Download.Checked)?"x":"-"; 
+					    permissionMask += (UploadPermissionMask_Append.Checked)?"x":"-"; 
+					    permissionMask += (UploadPermissionMask_Delete.Checked)?"x":"-"; 
+					    permissionMask += (UploadPermissionMask_Rename.Checked)?"x":"-"; 
+					    permissionMask += "-";
+					    permissionMask += (UploadPermissionMask_CreateFolder.Checked)?"x":"-";
+					    permissionMask += (UploadPermissionMask_DeleteFolder.Checked)?"x":"-";
+					    permissionMask += (UploadPermissionMask_ShowFilesAndFolders.Checked)?"x":"-";
+					    permissionMask += (UploadPermissionMask_ShowHiddenFiles.Checked)?"x":"-";
+					    permissionMask += (UploadPermissionMask_ShowReadOnlyFiles.Checked)?"x":"-";
+					    iAppSetting.Value = permissionMask;
 				    }
 				    else if (iAppSetting.Key == "RemoveImageLogoAttachment")
 				    {
@@ -556,8 +556,8 @@ public partial class _Default : System.Web.UI.Page
 
 						    if (iAppSetting.Key == "LogLevel")
 						    {
-							    iAppSetting2 = _configHelper.GetSetting("UseLogFiles");
-							    iAppSetting2.Value = (LogLevel.SelectedIndex > 0).ToString();
+							    useLogFilesSetting = _configHelper.GetSetting("UseLogFiles");
+							    useLogFilesSetting.Value = (LogLevel.SelectedIndex > 0).ToString();
 						    }
 					    }
 					    else if(ctl is RadioButtonList)

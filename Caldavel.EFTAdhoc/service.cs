@@ -169,7 +169,7 @@ public class SATBasic : ISATBasic
 
         CaldaVel.EFTAdhoc.Services.EFTAdhoc.finalizeTemporaryUserInformation(TemporaryUserName, FullName, Description, Phone, Fax, Email, Custom1, Custom2, Custom3, Comments, AllowUploads);
         return CaldaVel.EFTAdhoc.Services.EFTAdhoc.logTransactionToDatabase(endpoint.Address,
-                                                                               TemporaryUserName, TemporaryPassword, (int)CaldaVel.EFTAdhoc.Services.EFTAdhoc.GetExpirationDays(),
+                                                                               TemporaryUserName, TemporaryPassword, CaldaVel.EFTAdhoc.Services.EFTAdhoc.GetExpirationDays(),
                                                                                From, To, Cc, Bcc, Subject, Body, lstTempUploadedFiles);
     }
 

@@ -196,9 +196,9 @@ namespace DBUtility {
      */
     private static void HandleActionCheckVersion( DBUtilityOptions pOptions ) {
       log.Info( DBUtilityStrings.CheckingVersionMessage );
-      IDatabaseHandler schemaManager = ResolveDatabaseHandler( pOptions );
-      schemaManager.InitializeProperties( pOptions );
-      DatabaseManager dbManager = DatabaseManager.NewInstance( schemaManager, pOptions );
+      IDatabaseHandler databaseHandler = ResolveDatabaseHandler( pOptions );
+      databaseHandler.InitializeProperties( pOptions );
+      DatabaseManager dbManager = DatabaseManager.NewInstance( databaseHandler, pOptions );
       // The result of IsDatabaseValid is not used; the state it leaves in DatabaseState is what
       // gets recorded, and this action never throws on an older or newer version.
       dbManager.IsDatabaseValid();
@@ -214,9 +214,9 @@ namespace DBUtility {
      */
     private static void HandleActionUpgradeSchema( DBUtilityOptions pOptions ) {
       log.Info( DBUtilityStrings.UpgradingSchemaMessage );
-      IDatabaseHandler schemaManager = ResolveDatabaseHandler( pOptions );
-      schemaManager.InitializeProperties( pOptions );
-      DatabaseManager dbManager = DatabaseManager.NewInstance( schemaManager, pOptions );
+      IDatabaseHandler databaseHandler = ResolveDatabaseHandler( pOptions );
+      databaseHandler.InitializeProperties( pOptions );
+      DatabaseManager dbManager = DatabaseManager.NewInstance( databaseHandler, pOptions );
       dbManager.ConnectToDatabaseServer();
       try {
         // Throws for Error, Uninitialized and VersionNewer states, so only an older or current
@@ -252,10 +252,10 @@ namespace DBUtility {
       CheckRequiredOption( pOptions, DBUtilityOption.ScriptFile );
       // Requested files and directories
       string scriptFile = pOptions.GetOption( DBUtilityOption.ScriptFile );
-      IDatabaseHandler sequenceManager = ResolveDatabaseHandler( pOptions );
+      IDatabaseHandler databaseHandler = ResolveDatabaseHandler( pOptions );
       // Computed before the existence check, so a bad database type is reported before an existing
       // script file is.
-      string scriptsDirectory = ScriptsDirectoryResolver.ResolveScriptsDirectory( pOptions, sequenceManager );
+      string scriptsDirectory = ScriptsDirectoryResolver.ResolveScriptsDirectory( pOptions, databaseHandler );
       // Bail if the file exists
       if ( File.Exists( scriptFile )) {
         throw new DBUtilityException( DBUtilityErrorType.GeneralError,
@@ -272,7 +272,7 @@ namespace DBUtility {
           "create_6_views.sql"
       };
       try {
-        using ( ScriptCreationExecutor executor = new ScriptCreationExecutor( scriptFile, sequenceManager)) {
+        using ( ScriptCreationExecutor executor = new ScriptCreationExecutor( scriptFile, databaseHandler)) {
           foreach ( string file in files ) {
             // Plain concatenation, so the resolved scripts directory must already end with a path
             // separator.
@@ -357,9 +357,9 @@ namespace DBUtility {
       // Initialize the script log
       ScriptLog.Initialize( scriptFile );
       // Generate the upgrade script
-      IDatabaseHandler schemaManager = ResolveDatabaseHandler( pOptions );
-      schemaManager.InitializeProperties( pOptions );
-      DatabaseManager dbManager = DatabaseManager.NewInstance( schemaManager, pOptions );
+      IDatabaseHandler databaseHandler = ResolveDatabaseHandler( pOptions );
+      databaseHandler.InitializeProperties( pOptions );
+      DatabaseManager dbManager = DatabaseManager.NewInstance( databaseHandler, pOptions );
       dbManager.ConnectToDatabaseServer();
       try {
         ProcessDatabaseState( dbManager );
@@ -395,9 +395,9 @@ namespace DBUtility {
       // Initialize the script log
       ScriptLog.Initialize( scriptFile );
       // Generate the upgrade script
-      IDatabaseHandler schemaManager = ResolveDatabaseHandler( pOptions );
-      schemaManager.InitializeProperties( pOptions );
-      DatabaseManager dbManager = DatabaseManager.NewInstance( schemaManager, pOptions );
+      IDatabaseHandler databaseHandler = ResolveDatabaseHandler( pOptions );
+      databaseHandler.InitializeProperties( pOptions );
+      DatabaseManager dbManager = DatabaseManager.NewInstance( databaseHandler, pOptions );
       dbManager.ConnectToDatabaseServer();
       // The result is recorded as HasPrerequisitesFailure, so per the parameter, true means at
       // least one prerequisite failed.
@@ -428,7 +428,7 @@ namespace DBUtility {
         return;
       }
       string filename = pOptions.GetOption( DBUtilityOption.ResultFile );
-      // Remve existing result file
+      // Remove existing result file
       if ( File.Exists( filename ) ) {
         log.Debug( "DBUtility.RecordDatabaseState(): Deleting existing result file: " + filename );
         // An old result file is removed first, so a reader never sees a stale state mixed with the
@@ -495,8 +495,7 @@ namespace DBUtility {
     private static IDatabaseHandler ResolveDatabaseHandler( DBUtilityOptions pOptions ) {
       DatabaseType type = ResolveDatabaseType( pOptions );
       // No null check is made on the result; every caller uses the handler straight away.
-      IDatabaseHandler resolvedHandler = DatabaseHandlerFactory.GetDatabaseHandler( type );
-      return resolvedHandler;
+      return DatabaseHandlerFactory.GetDatabaseHandler( type );
     } // ResolveDatabaseHandler()
 
     /**

@@ -100,13 +100,13 @@ namespace CaldaVel.EFTServices
                 if (LoadInterface())
                 {
                     Description = Connection.IUserSetting.GetDescription() ;
-                    object bc = null;
+                    object expirationDate = null;
                     // The out argument reports the date itself; a null date is read as the value
                     // being inherited rather than set on the user.
-                    Expire.SetValue(Connection.IUserSetting.GetExpirationDate(out bc), bc != null);
+                    Expire.SetValue(Connection.IUserSetting.GetExpirationDate(out expirationDate), expirationDate != null);
                     // A user with no own expiration date keeps the default date.
-                    if (bc != null)
-                        ExpirationDate = (DateTime)bc;
+                    if (expirationDate != null)
+                        ExpirationDate = (DateTime)expirationDate;
                     FullName = Connection.IUserSetting.FullName;
                     Email = Connection.IUserSetting.Email;
                     CustomField1 = Connection.IUserSetting.Custom1;

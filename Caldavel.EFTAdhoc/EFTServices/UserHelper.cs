@@ -14,18 +14,18 @@ namespace CaldaVel.EFTServices
         {
             Trace.TraceInformation("START-> GetDetail() ");
             Trace.Indent();
-            User clientsettings = new User(SiteName, UserName);
-            clientsettings.Load();
+            User user = new User(SiteName, UserName);
+            user.Load();
             Trace.Unindent();
             Trace.TraceInformation("END-> GetDetail() ");
-            return clientsettings;
+            return user;
         }
 
         /// <summary>
         /// Each user loads over its own connections, so the number of server round trips grows with
         /// the user count; a missing user stops the whole listing.
         /// </summary>
-        public static List<User> GetAllUsers(string SiteName, bool RetriveGeneralSettings, bool RetreveConnectionSettings)
+        public static List<User> GetAllUsers(string SiteName, bool RetrieveGeneralSettings, bool RetrieveConnectionSettings)
         {
 
             List<User> users = new List<User>();
@@ -35,9 +35,9 @@ namespace CaldaVel.EFTServices
             foreach (string UserName in userNames)
             {
                 u = new User(SiteName, UserName);
-                if(RetriveGeneralSettings)
+                if(RetrieveGeneralSettings)
                     u.LoadGeneralSettings();
-                if(RetreveConnectionSettings)
+                if(RetrieveConnectionSettings)
                     u.LoadConnectionSettings();
                 users.Add(u);
             }
@@ -258,45 +258,45 @@ namespace CaldaVel.EFTServices
             Trace.Indent();
             // A fresh User is built and saved, so any field left null here is not written and
             // keeps its server value.
-            User clientsettings = new User(SiteName, UserName);
+            User user = new User(SiteName, UserName);
 
             //Basic data needed
             if (Active.HasValue)
-                clientsettings.Enable =         Active.Value;
+                user.Enable =         Active.Value;
             
-            clientsettings.Description = Description;
-            clientsettings.HasHomeFolder = HasHomeFolder;
-            clientsettings.HomeFolder = HomeFolder;
+            user.Description = Description;
+            user.HasHomeFolder = HasHomeFolder;
+            user.HomeFolder = HomeFolder;
             
             //Home Folder Path
-            clientsettings.IsHomeFolderRoot = IsHomeFolderRoot;
+            user.IsHomeFolderRoot = IsHomeFolderRoot;
             //Expiration Date
-            clientsettings.Expire =         CanExpire;
+            user.Expire =         CanExpire;
             // Used only when CanExpire is true; otherwise a default date is sent.
-            clientsettings.ExpirationDate =         ExpirationDate;
+            user.ExpirationDate =         ExpirationDate;
 
             //Password
-            clientsettings.Password =         Password;
+            user.Password =         Password;
             //General Settings
-            clientsettings.FullName =         FullName;
-            clientsettings.Email = Email;
-            clientsettings.CustomField1 = CustomField1;
-            clientsettings.CustomField2 = CustomField2;
-            clientsettings.CustomField3 = CustomField3;
+            user.FullName =         FullName;
+            user.Email = Email;
+            user.CustomField1 = CustomField1;
+            user.CustomField2 = CustomField2;
+            user.CustomField3 = CustomField3;
 
             //Set Connection Settings
-            clientsettings.ConnectionsSettings.HTTP = EnableHTTP;
-            clientsettings.ConnectionsSettings.HTTPS = EnableHTTPS;
-            clientsettings.ConnectionsSettings.FTP = EnableFTP;
-            clientsettings.ConnectionsSettings.FTPS = EnableFTPS;
-            clientsettings.ConnectionsSettings.SFTP = EnableSFTP;
-            clientsettings.ConnectionsSettings.WTC = EnableWTC; 
+            user.ConnectionsSettings.HTTP = EnableHTTP;
+            user.ConnectionsSettings.HTTPS = EnableHTTPS;
+            user.ConnectionsSettings.FTP = EnableFTP;
+            user.ConnectionsSettings.FTPS = EnableFTPS;
+            user.ConnectionsSettings.SFTP = EnableSFTP;
+            user.ConnectionsSettings.WTC = EnableWTC; 
 
 
 
             // Creates the user when it does not exist, with the given password; failures in the
             // general settings part are logged and thrown.
-            clientsettings.Save();
+            user.Save();
             Trace.Unindent();
             Trace.TraceInformation("END-> GetDetail() ");
         }

@@ -75,10 +75,10 @@ namespace DBUtility.DatabaseProperties
 
             // Schema names longer than 30 characters are rejected; the value is optional and may
             // be null.
-            if (schemaName != null && schemaName.Length > 30)
+            if (schemaName != null && schemaName.Length > global::DBUtility.DatabaseHandler.OracleDatabaseHandler.MAX_OBJECT_NAME_LENGTH)
             {
                 throw new DBUtilityException(DBUtilityErrorType.InvalidCommandLineArguments,
-                    string.Format(CultureInfo.CurrentCulture, DBUtilityStrings.SchemaNameTooLongErrorMessage, DBUtilityOption.DatabaseName.GetCommandLineArgument(), 30));
+                    string.Format(CultureInfo.CurrentCulture, DBUtilityStrings.SchemaNameTooLongErrorMessage, DBUtilityOption.DatabaseName.GetCommandLineArgument(), global::DBUtility.DatabaseHandler.OracleDatabaseHandler.MAX_OBJECT_NAME_LENGTH));
             }
 
             // These overwrite the values the base class read, now as required options, so a
@@ -116,7 +116,7 @@ namespace DBUtility.DatabaseProperties
             {
                 // The server name should be taken at face value in this case, implying that
                 // no port appends exist on the server name.
-                tempPort = ((int)Port.Value).ToString(CultureInfo.CurrentCulture);
+                tempPort = Port.Value.ToString(CultureInfo.CurrentCulture);
             }
             // No explicit port was supplied, so check for ports attached to the end of the supplied server name (e.g. localhost:15210)
             else

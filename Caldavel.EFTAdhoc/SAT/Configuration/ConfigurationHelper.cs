@@ -32,7 +32,7 @@ namespace CaldaVel.SAT.Configuration
             {
                 ExceptionManager.HandleException(ex);
             }
-            return (IAppSetting)theSetting;
+            return theSetting;
         }
 
         public IList<IAppSetting> GetSettings()
@@ -43,7 +43,7 @@ namespace CaldaVel.SAT.Configuration
             {
                 foreach (AppSetting setting in ((Section)_config.GetSection("satConfiguration")).AppSettings)
                 {
-                    theSettings.Add((IAppSetting)setting);
+                    theSettings.Add(setting);
                 }
             }
             catch (Exception ex)
